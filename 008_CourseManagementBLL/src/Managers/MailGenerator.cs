@@ -1,0 +1,460 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
+using BusinessApp.BLL.Objects;
+using BusinessApp.Model;
+using CourseManagement.BLL.Managers;
+using CourseManagement.BLL.Objects;
+using Ninject;
+using Briretro.BLL.Managers;
+using Briretro.BLL.Objects;
+using System.Xml.Linq;
+using System.IO;
+using System.Xml.XPath;
+using Newtonsoft.Json;
+
+
+namespace CourseManagement.BLL.Managers
+{
+    public class MailGenerator
+    {
+        private readonly IHtmlTemplateManager _htmlTemplateManager;
+        private readonly BusinessApp.DAL.UnitOfWork.IBusinessAppUnitOfWork _businessAppUnitOfWork;
+
+        public MailGenerator(IHtmlTemplateManager htmlTemplateManager, BusinessApp.DAL.UnitOfWork.IBusinessAppUnitOfWork businessAppUnitOfWork)
+        {
+            _htmlTemplateManager = htmlTemplateManager;
+
+            _businessAppUnitOfWork = businessAppUnitOfWork;
+        }
+
+        #region objects
+
+        public class GeneratedEmail
+        {
+            public string Subject { get; set; }
+            public string Body { get; set; }
+        }
+        public enum EmailTemplate
+        {
+            None,
+            Signup,
+            Deregister,
+            MessageToTeacher,
+            Canceled,
+            Share,
+            RegisterColleague,
+            AddedToWaitingList,
+            NoLongerOnWaitingList,
+            MetadataChanged,
+            CalendarInvite,
+            CalendarCancel,
+            movedFromWaitingList
+        }
+       
+        #endregion
+
+
+        #region public methods
+
+        public GeneratedEmail GetSignUp(CourseData data)
+        {
+            return GetGeneratedEmail(EmailTemplate.Signup, data);
+        }
+        public GeneratedEmail GetDegister(CourseData data)
+        {
+            return GetGeneratedEmail(EmailTemplate.Deregister, data);
+        }
+        public GeneratedEmail GetMessageToTeacher(CourseData data, string message)
+        {
+            return GetGeneratedEmail(EmailTemplate.MessageToTeacher, data, message);
+        }
+        public GeneratedEmail GetCanceled(CourseData data, string message)
+        {
+            return GetGeneratedEmail(EmailTemplate.Canceled, data, message);
+        }
+        public GeneratedEmail GetMetadataChanged(CourseData data)
+        {
+            return GetGeneratedEmail(EmailTemplate.MetadataChanged, data);
+        }
+        public GeneratedEmail GetShare(CourseData data, string message)
+        {
+            return GetGeneratedEmail(EmailTemplate.Share, data, message);
+        }
+        public GeneratedEmail GetRegisterColleague(CourseData data, string message = "")
+        {
+            return GetGeneratedEmail(EmailTemplate.RegisterColleague, data, message);
+        }
+        public GeneratedEmail GetAddedToWaitingList(CourseData data, string message)
+        {
+            return GetGeneratedEmail(EmailTemplate.AddedToWaitingList, data, message);
+        }
+        public GeneratedEmail GetNoLongerOnWaitingList(CourseData data, string message)
+        {
+            return GetGeneratedEmail(EmailTemplate.NoLongerOnWaitingList, data, message);
+        }
+
+
+        public GeneratedEmail GetGeneratedEmail(EmailTemplate template, CourseData data, string message = "")
+        {
+            return GetGeneratedEmail(template.ToString(), data, message);
+        }
+        public GeneratedEmail GetGeneratedEmail(string template, CourseData data, string message = "")
+        {
+            XDocument tmpl = getTemplate(template, data.Instance.Id, data.CustomEmailTemplatePath, data.CustomCalendarTemplatePath);
+
+            return new GeneratedEmail()
+            {
+                Subject = ParseVariables(tmpl.XPathSelectElement("/EmailTemplate/Subject").Value, data, null, message).Replace("\r", "").Replace("\n", "").Trim(),
+                Body = ParseVariables(tmpl.XPathSelectElement("/EmailTemplate/Body").Value, data, null, message)
+            };
+        }
+        public GeneratedEmail GetGeneratedEmailForEdit(EmailTemplate template, CourseData data, string message = "")
+        {
+            return GetGeneratedEmailForEdit(template.ToString(), data, message);
+        }
+        public GeneratedEmail GetGeneratedEmailForEdit(string template, CourseData data, string message = "")
+        {
+            XDocument tmpl = getTemplate(template, data.Instance.Id, data.CustomEmailTemplatePath, data.CustomCalendarTemplatePath);
+
+            XElement editVars = tmpl.XPathSelectElement("/EmailTemplate/EditVariables");
+            List<string> editVariables = editVars != null ? editVars.Value.Split(new string[] { "," }, StringSplitOptions.RemoveEmptyEntries).ToList() : null;
+
+            return new GeneratedEmail()
+            {
+                Subject = ParseVariables(tmpl.XPathSelectElement("/EmailTemplate/Subject").Value, data, editVariables, message).Replace("\r", "").Replace("\n", "").Trim(),
+                Body = ParseVariables(tmpl.XPathSelectElement("/EmailTemplate/Body").Value, data, editVariables, message)
+            };
+        }
+
+        #endregion
+
+        #region helper methods
+
+        private XDocument getTemplate(string emailTemplate, int instanceId, string customTemplatePath, string calendarTemplatePath)
+        {
+            string templatePath;
+
+            if (string.IsNullOrWhiteSpace(customTemplatePath))
+            {
+                Courses_InstanceConfiguration c = _businessAppUnitOfWork.GetRepository<Courses_InstanceConfiguration>().GetByKey(instanceId);
+
+                switch (emailTemplate)
+                {
+                    case "Signup": templatePath = c.SignupTemplate;
+                        break;
+                    case "Deregister": templatePath = c.DeregisterTemplate;
+                        break;
+                    case "MessageToTeacher": templatePath = c.MessageToTeacherTemplate;
+                        break;
+                    case "CourseCanceled":
+                    case "Canceled": templatePath = c.CourseCanceledTemplate;
+                        break;
+                    case "Share": templatePath = c.ShareTemplate;
+                        break;
+                    case "RegisterColleague": templatePath = c.RegisterColleagureTemplate;
+                        break;
+                    case "AddedToWaitingList": templatePath = c.AddedToWaitinglistTemplate;
+                        break;
+                    case "NoLongerOnWaitingList": templatePath = c.NoLongerOnWaitinglistTemplate;
+                        break;
+                    case "MetadataChanged": templatePath = c.MetadataChangedTemplate;
+                        break;
+                    case "PrintParticipants": templatePath = c.PrintParticipantsTemplate;
+                        break;
+                    case "CalendarInvite": templatePath = c.CalendarInviteTemplate;
+                        break;
+                    case "CalendarCancel": templatePath = c.CalendarCancelTemplate;
+                        break;
+                    case "movedFromWaitingList": templatePath = c.UserMovedFromWaitingListTemplate;
+                        break;
+                    default: throw new Exception("Unknown template specified: " + emailTemplate);
+                }
+            }
+            else
+            {
+                if (!string.IsNullOrWhiteSpace(calendarTemplatePath) && (emailTemplate.Equals("CalendarInvite") || emailTemplate.Equals("CalendarCancel")))
+                {
+                    templatePath = calendarTemplatePath;
+                }
+                else
+                {
+                    templatePath = customTemplatePath;
+                }
+            }
+
+            HtmlTemplate ht = _htmlTemplateManager.GetTemplates(true, "CourseManagement/Templates/EmailTemplates/", true, true).FirstOrDefault(x => x.Name.ToLowerInvariant() == Path.GetFileName(templatePath).ToLowerInvariant());
+
+            if (ht == null)
+            {
+                throw new Exception("Unknown template specified. emailTemplate:" + emailTemplate + " templatePath:" + templatePath);
+            }
+
+            return XDocument.Parse(ht.Content);
+        }
+
+        private string parseDateVariables(DateTimeOffset date, string[] values, Match match, string template)
+        {
+            string result = template;
+            if (date > DateTimeOffset.MinValue)
+            {
+                if (values.Length > 2)
+                {
+                    try
+                    {
+                        if (values[2].ToLower().Equals("utc"))
+                        {
+                            result = result.Replace(match.Value, date.ToUniversalTime().ToString(values[1]));
+                        }
+                        else
+                        {
+                            TimeZoneInfo tzo = TimeZoneInfo.FindSystemTimeZoneById(values[2]);
+                            string t = TimeZoneInfo.ConvertTimeFromUtc(date.UtcDateTime, tzo).ToString(values[1]);
+                            result = result.Replace(match.Value, t);
+                        }
+
+                    }
+                    catch
+                    {
+                        string dt = date.ToString(values[1]);
+                        result = result.Replace(match.Value, dt);
+                    }
+                }
+                else
+                {
+                    string dt = date.LocalDateTime.ToString(values[1]);
+                    result = result.Replace(match
+                        .Value, dt);
+                }
+            }
+            else
+            {
+                result = result.Replace(match.Value, "");
+            }
+            return result;
+        }
+
+        public string ParseVariables(string template, CourseData data, List<string> doNotParseVariables, string message = "")
+        {
+            if (String.IsNullOrEmpty(template))
+            {
+                return String.Empty;
+            }
+
+            List<MetadataDto> siteMetadata = data.SiteMetadata.ToList();
+            PrincipalDto principal = data.Principal;
+            string detailUrl = data.DetailPageUrl;
+            string siteName = data.SiteName;
+            
+            string name = String.Empty;
+            string email = String.Empty;
+
+            string resultMail = template;
+            string url = String.Empty;
+
+            if (null == doNotParseVariables)
+            {
+                doNotParseVariables = new List<string>();
+            }
+
+
+            Regex r = new Regex(@"\[\[([^\.|^\]]*)\.?([^\]]*)\]\]");
+
+   
+            foreach (Match match in r.Matches(template))
+            {
+                string format = match.Groups[1].Value;
+
+                if (doNotParseVariables.Contains(match.Value))
+                {
+                    continue;
+                }
+
+                switch (match.Groups[1].Value)
+                {
+                    case "Course":
+                        string[] values = match.Groups[2].Value.Split(new string[] { "::" }, StringSplitOptions.RemoveEmptyEntries);
+                        if (values.Length > 1)
+                        {
+                            DateTimeOffset dt = DateTimeOffset.MinValue;
+
+                            MetadataHelper.DefaultMetadata dm;
+                            if (MetadataHelper.DefaultMetadata.TryParse(values[0].Replace(MetadataHelper.AppPrefix, ""), out dm))
+                            {
+                                MetadataHelper.MetadataValueObj tmp = MetadataHelper.GetMetadataValue(data.SiteMetadata, dm);
+
+                                dt = tmp.DateValue;
+                            }
+                            else
+                            {
+                                DateTimeOffset d;
+                                if (DateTimeOffset.TryParse(GetValue(siteMetadata.FirstOrDefault(m => m.MetadataDefinition.Name.Equals(values[0]))), out d))
+                                {
+                                    dt = d;
+                                }
+                            }
+
+                            resultMail = parseDateVariables(dt, values, match, resultMail);
+                        }
+                        else
+                        {
+                            switch (match.Groups[2].Value)
+                            {
+                                case "GUID":
+                                    resultMail = resultMail.Replace(match.Value, data.SharePointWebId.ToString());
+                                    break;
+                                case "Url":
+                                    resultMail = resultMail.Replace(match.Value, detailUrl);
+                                    break;
+                                case "Name":
+                                    resultMail = resultMail.Replace(match.Value, siteName);
+                                    break;
+                                case "CatalogUrl":
+                                    resultMail = resultMail.Replace(match.Value, data.SiteUrl);
+                                    break;
+                                case "Location":
+                                    string val = data.Location;
+                                    if (!String.IsNullOrEmpty(data.Address))
+                                    {
+                                        val = data.Address;
+                                    }
+                                    resultMail = resultMail.Replace(match.Value, val);
+                                    break;
+                                default:
+                                    resultMail = resultMail.Replace(match.Value, GetValue(siteMetadata.FirstOrDefault(m => m.MetadataDefinition.Name.Equals(match.Groups[2].Value))));
+                                    break;
+                            }
+                        }
+                        break;
+                    case "Participant":
+                        switch (match.Groups[2].Value)
+                        {
+                            case "Name":
+                                resultMail = resultMail.Replace(match.Value, principal.DisplayName);
+                                break;
+
+                            case "Email":
+                                string mail = string.IsNullOrEmpty(principal.Email) ? string.Empty : principal.Email;
+                                resultMail = resultMail.Replace(match.Value, mail);
+                                break;
+                        }
+                        break;
+
+                    case "Teacher":
+
+                        var dmTeacher = data.Teachers.FirstOrDefault();
+
+                        if (dmTeacher != null)
+                        {
+                            name = dmTeacher.DisplayName;
+                            email = dmTeacher.Email;
+                        }
+
+                        switch (match.Groups[2].Value)
+                        {
+                            case "Name":
+                                resultMail = resultMail.Replace(match.Value, name);
+                                break;
+
+                            case "Email":
+                                resultMail = resultMail.Replace(match.Value, email);
+                                break;
+                        }
+                        break;
+
+                    case "Organizor":
+
+                        var dmOrganizor = data.Organizors.FirstOrDefault();
+
+                        if (dmOrganizor != null)
+                        {
+                            name = dmOrganizor.DisplayName;
+                            email = dmOrganizor.Email;
+                        }
+
+                        switch (match.Groups[2].Value)
+                        {
+                            case "Name":
+                                resultMail = resultMail.Replace(match.Value, name);
+                                break;
+
+                            case "Email":
+                                resultMail = resultMail.Replace(match.Value, email);
+                                break;
+                        }
+                        break;
+
+                    case "Message":
+                        resultMail = resultMail.Replace(match.Value, message);
+                        break;
+                    case "Calendar":
+                        switch (match.Groups[2].Value)
+                        {
+                            case "CancelUrl":
+                                url = string.Format("{0}&action=cancelcalinvite", detailUrl);
+                                resultMail = resultMail.Replace(match.Value, url);
+                                break;
+                            case "SignupUrl":
+                                url = string.Format("{0}&action=calinvite", detailUrl);
+                                resultMail = resultMail.Replace(match.Value, url);
+                                break;
+                        }
+                        break;
+                    case "CurrentUser":
+                        switch (match.Groups[2].Value)
+                        {
+                            case "Name":
+                                resultMail = resultMail.Replace(match.Value, data.CurrentPrincipal.DisplayName);
+                                break;
+
+                            case "Email":
+                                string mail = string.IsNullOrEmpty(data.CurrentPrincipal.Email) ? string.Empty : data.CurrentPrincipal.Email;
+                                resultMail = resultMail.Replace(match.Value, mail);
+                                break;
+                        }
+                        break;
+                    case "DateTime":
+
+                        string[] values2 = match.Groups[2].Value.Split(new string[] { "::" }, StringSplitOptions.RemoveEmptyEntries);
+                        string dtFormat = "s";
+                        string function = match.Groups[2].Value;
+                        if (values2.Length > 1)
+                        {
+                            function = values2[0];
+                            dtFormat = values2[1];
+                        }
+
+                        switch (function)
+                        {
+                            case "UtcNow":
+                                resultMail = resultMail.Replace(match.Value, System.DateTime.UtcNow.ToString(dtFormat));
+                                break;
+                            case "Now":
+                                resultMail = resultMail.Replace(match.Value, System.DateTime.Now.ToString(dtFormat));
+                                break;
+                        }
+
+                        break;
+                }
+            }
+
+            return resultMail;
+        }
+
+        private string GetValue(MetadataDto metadataDto, string defaultValue = "")
+        {
+            switch (metadataDto?.MetadataDefinition.Type ?? "")
+            {
+                case "":
+                    return defaultValue;
+                case "select":
+                    return ((dynamic)JsonConvert.DeserializeObject(metadataDto.Value)).value;
+                default:
+                    return metadataDto.Value?.ToString() ?? defaultValue;
+            }
+        }
+        #endregion
+    }
+
+}

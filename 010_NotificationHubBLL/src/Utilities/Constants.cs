@@ -1,0 +1,7 @@
+namespace NotificationHub.BLL.Utilities
+{
+    public class Constants
+    {
+        public const string ModuleName = "Notification Hub";
+    }
+}

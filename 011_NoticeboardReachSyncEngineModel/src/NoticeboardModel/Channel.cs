@@ -1,0 +1,8 @@
+namespace NoticeboardReachSyncEngine.Model.NoticeboardModel
+{
+    public class Channel
+    {
+        public string Name { get; set; }
+        public int Id { get; set; }
+    }
+}

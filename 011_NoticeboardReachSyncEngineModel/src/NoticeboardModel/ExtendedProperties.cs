@@ -1,0 +1,6 @@
+namespace NoticeboardReachSyncEngine.Model.NoticeboardModel
+{
+    public class ExtendedProperties
+    {
+    }
+}
