@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using Microsoft.SharePoint.Client;
 using Microsoft.SharePoint.Client.Search.Query;
-using Briretro.BLL.Common;
-using Briretro.BLL.App_Resources;
 
 namespace CorporateNews.BLL.Models
 {

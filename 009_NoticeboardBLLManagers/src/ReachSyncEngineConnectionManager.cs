@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Briretro.BLL.Managers;
 using Briretro.DAL.EF.DAL;
-using Noticeboard.IL.Service;
 using Noticeboard.IL.Managers;
 using NoticeboardReachSyncEngine.Model.NoticeboardModel;
 using NoticeboardReachSyncEngine.Model.ReachModel;

@@ -7,7 +7,6 @@ using System.Net;
 using System.Web;
 using Briretro.BLL;
 using Briretro.BLL.IoC;
-using Briretro.BLL.Localization;
 using Briretro.BLL.Managers;
 using Briretro.BLL.Utilities;
 using System.Diagnostics;
@@ -25,33 +24,37 @@ namespace Briretro.IL
         private string password;
 
         private string AzureADSTSURL =>
-           $"https://login.windows.net/{this.tenantName}";
+           $"{LoginUrl}/{this.tenantName}";
         private string AzureADGetTenantDetailsURL =>
-           $"https://graph.windows.net/{this.tenantName}/tenantDetails?$select=objectType&api-version=1.6";
+           $"{GraphUrl}/{this.tenantName}/tenantDetails?$select=objectType&api-version=1.6";
         private string AzureADGetMemberGroupsURL =>
-           $"https://graph.windows.net/{this.tenantName}/users/{{0}}/getMemberGroups?api-version=1.6";
+           $"{GraphUrl}/{this.tenantName}/users/{{0}}/getMemberGroups?api-version=1.6";
         private string AzureADGetGroupInfoURL =>
-           $"https://graph.windows.net/{this.tenantName}/groups/{{0}}?$select=objectId,displayName&api-version=1.6";
+           $"{GraphUrl}/{this.tenantName}/groups/{{0}}?$select=objectId,displayName&api-version=1.6";
         private string AzureADUserURL =>
-           $"https://graph.windows.net/{this.tenantName}/users/{{0}}?$select=objectType,objectId,accountEnabled,department,displayName,mail,otherMails,userPrincipalName,domainAndSamAccount&api-version=1.6";
+           $"{GraphUrl}/{this.tenantName}/users/{{0}}?$select=objectType,objectId,accountEnabled,department,displayName,mail,otherMails,userPrincipalName,domainAndSamAccount&api-version=1.6";
         private string AzureADUsersWithFilterURL =>
-           $"https://graph.windows.net/{this.tenantName}/users?$filter={{0}}&$format=json&$select=objectType,objectId,accountEnabled,department,displayName,mail,otherMails,userPrincipalName,domainAndSamAccount&api-version=1.6";
+           $"{GraphUrl}/{this.tenantName}/users?$filter={{0}}&$format=json&$select=objectType,objectId,accountEnabled,department,displayName,mail,otherMails,userPrincipalName,domainAndSamAccount&api-version=1.6";
         private string AzureADUserCreateURL =>
-          $"https://graph.windows.net/{this.tenantName}/users?$select=objectType,objectId,accountEnabled,department,displayName,mail,otherMails,userPrincipalName,domainAndSamAccount&api-version=1.6";
+          $"{GraphUrl}/{this.tenantName}/users?$select=objectType,objectId,accountEnabled,department,displayName,mail,otherMails,userPrincipalName,domainAndSamAccount&api-version=1.6";
         private string AzureADGetUsersURL =>
-           $"https://graph.windows.net/{this.tenantName}/users?$select=objectType,objectId,accountEnabled,department,displayName,mail,otherMails,userPrincipalName,domainAndSamAccount&$top=999&api-version=1.6";
+           $"{GraphUrl}/{this.tenantName}/users?$select=objectType,objectId,accountEnabled,department,displayName,mail,otherMails,userPrincipalName,domainAndSamAccount&$top=999&api-version=1.6";
         private string AzureADSearchForUsersUrl =>
-          $"https://graph.windows.net/{this.tenantName}/users?$select=objectType,objectId,accountEnabled,department,displayName,mail,otherMails,userPrincipalName,domainAndSamAccount&$top=99&$filter=startswith(displayName,'{{0}}') or startswith(mail,'{{0}}') or startswith(userPrincipalName,'{{0}}') or proxyAddresses/any(x:startswith(x, 'smtp:{{0}}'))&api-version=1.6";
+          $"{GraphUrl}/{this.tenantName}/users?$select=objectType,objectId,accountEnabled,department,displayName,mail,otherMails,userPrincipalName,domainAndSamAccount&$top=99&$filter=startswith(displayName,'{{0}}') or startswith(mail,'{{0}}') or startswith(userPrincipalName,'{{0}}') or proxyAddresses/any(x:startswith(x, 'smtp:{{0}}'))&api-version=1.6";
         private string AzureADSearchForUsersWithDomainUrl =>
-          $"https://graph.windows.net/{this.tenantName}/users?$select=objectType,objectId,accountEnabled,department,displayName,mail,otherMails,userPrincipalName,domainAndSamAccount&$top=199&$filter=startswith(displayName,'{{0}}') or startswith(mail,'{{0}}') or startswith(userPrincipalName,'{{0}}')&api-version=1.6";
+          $"{GraphUrl}/{this.tenantName}/users?$select=objectType,objectId,accountEnabled,department,displayName,mail,otherMails,userPrincipalName,domainAndSamAccount&$top=199&$filter=startswith(displayName,'{{0}}') or startswith(mail,'{{0}}') or startswith(userPrincipalName,'{{0}}')&api-version=1.6";
         private string AzureADSearchForExternalUsersUrl =>
-          $"https://graph.windows.net/{this.tenantName}/users?$select=objectType,objectId,accountEnabled,department,displayName,mail,otherMails,userPrincipalName,domainAndSamAccount&api-version=1.6&$filter=startswith(userPrincipalName,'{{0}}')";
+          $"{GraphUrl}/{this.tenantName}/users?$select=objectType,objectId,accountEnabled,department,displayName,mail,otherMails,userPrincipalName,domainAndSamAccount&api-version=1.6&$filter=startswith(userPrincipalName,'{{0}}')";
         private string AzureADGroupsUrl =>
-          $"https://graph.windows.net/{this.tenantName}/groups?$select=objectId,displayName&api-version=1.6";
+          $"{GraphUrl}/{this.tenantName}/groups?$select=objectId,displayName&api-version=1.6";
         private string AzureADSearchForGroupsUrl =>
-          $"https://graph.windows.net/{this.tenantName}/groups?$select=objectId,displayName&$top=99&$filter=securityEnabled eq true and (startswith(displayName,'{{0}}') or startswith(mail,'{{0}}'))&api-version=1.6";
+          $"{GraphUrl}/{this.tenantName}/groups?$select=objectId,displayName&$top=99&$filter=securityEnabled eq true and (startswith(displayName,'{{0}}') or startswith(mail,'{{0}}'))&api-version=1.6";
         private string AzureADSearchForGroupsWithPrefixUrl =>
-          $"https://graph.windows.net/{this.tenantName}/groups?$select=objectId,displayName&$top=99&$filter=({{0}}) and securityEnabled eq true and ({{1}} or {{2}})&api-version=1.6";
+          $"{GraphUrl}/{this.tenantName}/groups?$select=objectId,displayName&$top=99&$filter=({{0}}) and securityEnabled eq true and ({{1}} or {{2}})&api-version=1.6";
+
+        private const string DefaultLoginUrl = "https://login.windows.net";
+        private string LoginUrl => appSettingsManager.Value.GetAppSetting("AzureADLoginUrl") ?? DefaultLoginUrl;
+        private string GraphUrl => appSettingsManager.Value.GetAppSetting("AzureADGraphUrl") ?? "https://graph.windows.net";
 
         private string CacheKey = "Authenticate:https://graph.windows.net";
 
@@ -83,7 +86,7 @@ namespace Briretro.IL
             return JsonConvert.DeserializeObject<AuthResult>(cacheManager.Value.ExecuteCached(() =>
             {
                 //Authority is Tenant-specific, so can't use as a static.
-                AuthenticationContext authenticationContext = new AuthenticationContext(this.AzureADSTSURL);
+                AuthenticationContext authenticationContext = new AuthenticationContext(this.AzureADSTSURL, LoginUrl == DefaultLoginUrl);
 
                 ClientCredential clientCredential = new ClientCredential(this.appPrincipalId, this.password);
 
@@ -516,7 +519,7 @@ namespace Briretro.IL
 
                 foreach (var g in groupIds)
                 {
-                    var httpMessageContent = new HttpMessageContent(new HttpRequestMessage(HttpMethod.Get, $"https://graph.windows.net/{this.tenantName}/groups/{g}/?$select=objectId,objectType,displayName&api-version=1.6&$format=json"));
+                    var httpMessageContent = new HttpMessageContent(new HttpRequestMessage(HttpMethod.Get, $"{GraphUrl}/{this.tenantName}/groups/{g}/?$select=objectId,objectType,displayName&api-version=1.6&$format=json"));
 
                     httpMessageContent.Headers.ContentType = new MediaTypeHeaderValue("application/http");
                     httpMessageContent.Headers.Add("Content-Transfer-Encoding", "binary");
@@ -526,7 +529,7 @@ namespace Briretro.IL
 
                 // call the batch api
 
-                HttpRequestMessage batchRequest = new HttpRequestMessage(HttpMethod.Post, $"https://graph.windows.net/{this.tenantName}/$batch?api-version=1.6");
+                HttpRequestMessage batchRequest = new HttpRequestMessage(HttpMethod.Post, $"{GraphUrl}/{this.tenantName}/$batch?api-version=1.6");
 
                 batchRequest.Content = content;
 
@@ -562,7 +565,7 @@ namespace Briretro.IL
             foreach (var group in groups)
             {
                 var membersUrl = resolveMembersInSubGroups ? "transitiveMembers" : "members";
-                group.members = GetGroupMembers(client, "https://graph.windows.net/" + this.tenantName + "/", $"groups/{group.GetId}/{membersUrl}?$select=objectType,objectId,accountEnabled,department,displayName,mail,otherMails,userPrincipalName,domainAndSamAccount&$format=json&$top=999").ToArray();
+                group.members = GetGroupMembers(client, GraphUrl + "/" + this.tenantName + "/", $"groups/{group.GetId}/{membersUrl}?$select=objectType,objectId,accountEnabled,department,displayName,mail,otherMails,userPrincipalName,domainAndSamAccount&$format=json&$top=999").ToArray();
                 if (featureToggleManager.Value.IsActive("UseInternalUsersDomainWhitelist"))
                 {
 
@@ -716,7 +719,7 @@ namespace Briretro.IL
                             multipartContentcontent.Add(httpMessageContent);
                         });
 
-                        HttpRequestMessage batchRequest = new HttpRequestMessage(HttpMethod.Post, $"https://graph.windows.net/{this.tenantName}/$batch?api-version=1.6");
+                        HttpRequestMessage batchRequest = new HttpRequestMessage(HttpMethod.Post, $"{GraphUrl}/{this.tenantName}/$batch?api-version=1.6");
 
                         batchRequest.Content = multipartContentcontent;
 

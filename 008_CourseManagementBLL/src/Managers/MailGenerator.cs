@@ -6,7 +6,6 @@ using BusinessApp.BLL.Objects;
 using BusinessApp.Model;
 using CourseManagement.BLL.Managers;
 using CourseManagement.BLL.Objects;
-using Ninject;
 using Briretro.BLL.Managers;
 using Briretro.BLL.Objects;
 using System.Xml.Linq;

@@ -37,6 +37,7 @@ namespace NotificationHub.BLL.Managers
         {
             _tenantSiteUrl = appSettingsManager.GetAppSetting(AppSettingsKeyTenantSiteUrl);
             _azureTenantName = appSettingsManager.GetAppSetting(AppSettingsKeyAzureTenantName);
+            _meldeviaNotificationHubAddEventApiUrl = appSettingsManager.GetAppSetting("NotificationHubAddEventUrl") ?? _meldeviaNotificationHubAddEventApiUrl;
 
             _accessToken = new Lazy<string>(() => factory.GetAppOnlyAccessToken(_tenantSiteUrl));
 

@@ -63,7 +63,7 @@ namespace Briretro.BLL.Utilities
             {
                 using (var Client = new WebClient())
                 {
-                    var jsonData = Client.DownloadString("https://login.windows.net/" + azureTenantname + "/.well-known/openid-configuration");
+                    var jsonData = Client.DownloadString((Ioc.Resolve<IAppSettingsManager>().GetAppSetting("AzureADLoginUrl") ?? "https://login.windows.net") + "/" + azureTenantname + "/.well-known/openid-configuration");
                     var example = new
                     {
                         issuer = ""

@@ -1,0 +1,7 @@
+namespace Briretro.BLL.Managers
+{
+    public interface IAppSettingsManager
+    {
+        string GetAppSetting(string key);
+    }
+}

@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+using Briretro.BLL.Objects;
+
+namespace Briretro.BLL.Managers
+{
+    public interface IHtmlTemplateManager
+    {
+        IEnumerable<HtmlTemplate> GetTemplates(bool includeContent, string path, bool includeSubfolders, bool throwIfMissing);
+    }
+}

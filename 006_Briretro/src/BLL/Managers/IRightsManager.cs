@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Briretro.BLL.Managers
+{
+    public interface IRightsManager
+    {
+        bool IsAdministrator(IEnumerable<int> administratorPrincipalIds);
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Briretro.BLL.Objects
+{
+    public class ADGroup
+    {
+        public Guid Id { get; set; }
+
+        public string Name { get; set; }
+    }
+}

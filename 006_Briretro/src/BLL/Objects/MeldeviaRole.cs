@@ -1,0 +1,7 @@
+namespace Briretro.BLL.Objects
+{
+    public enum MeldeviaRole
+    {
+        Administrator = 0
+    }
+}

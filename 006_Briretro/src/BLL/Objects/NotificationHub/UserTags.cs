@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace Briretro.BLL.Objects.NotificationHub
+{
+    public class UserTags
+    {
+        public List<string> FollowedTags { get; set; }
+
+        public List<string> ExcludedTags { get; set; }
+    }
+}

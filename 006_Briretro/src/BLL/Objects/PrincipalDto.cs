@@ -1,0 +1,17 @@
+using System;
+
+namespace Briretro.BLL.Objects
+{
+    public class PrincipalDto
+    {
+        public int PrincipalID { get; set; }
+
+        public string DisplayName { get; set; }
+
+        public string LoginName { get; set; }
+
+        public string Email { get; set; }
+
+        public Guid? GroupId { get; set; }
+    }
+}

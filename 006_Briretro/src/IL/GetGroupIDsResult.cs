@@ -1,0 +1,10 @@
+using System;
+using System.Collections.Generic;
+
+namespace Briretro.IL
+{
+    public class GetGroupIDsResult
+    {
+        public IEnumerable<Guid> value { get; set; }
+    }
+}

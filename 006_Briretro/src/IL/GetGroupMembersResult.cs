@@ -1,0 +1,6 @@
+namespace Briretro.IL
+{
+    public class GetGroupMembersResult : GetAllUsersResult
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using Briretro.DAL.UnitOfWork;
+
+namespace BusinessApp.DAL.UnitOfWork
+{
+    public interface IBusinessAppUnitOfWork : IUnitOfWork
+    {
+    }
+}

@@ -1,0 +1,35 @@
+using System.Collections.Generic;
+using System.Linq;
+using Briretro.BLL.Managers;
+using BusinessApp.BLL.Objects;
+using BusinessApp.DAL.UnitOfWork;
+using BusinessApp.Model;
+
+namespace BusinessApp.BLL.Managers
+{
+    public class SiteManager : ISiteManager
+    {
+        private readonly IBusinessAppUnitOfWork _unitOfWork;
+        private readonly IRightsManager _rightsManager;
+
+        public SiteManager(IBusinessAppUnitOfWork unitOfWork, IRightsManager rightsManager)
+        {
+            _unitOfWork = unitOfWork;
+            _rightsManager = rightsManager;
+        }
+
+        /// <summary>
+        /// The instance's sites in the status, for a user who may administer the instance; none otherwise.
+        /// </summary>
+        public IEnumerable<SiteDto> GetWhereUserHasAccess(int instanceId, SiteStatus status)
+        {
+            var instance = _unitOfWork.GetRepository<BA_Instance>().GetByKey(instanceId);
+            if (instance == null || !_rightsManager.IsAdministrator(instance.Administrators.Select(a => a.PrincipalId)))
+            {
+                return new SiteDto[0];
+            }
+            return _unitOfWork.GetRepository<BA_Site>().Query().Where(s => s.SiteType.InstanceId == instanceId && s.Status == status).OrderBy(s => s.Name).ToList()
+                .Select(s => new SiteDto { Id = s.Id, Name = s.Name, Url = s.Url, Status = s.Status.ToString() }).ToList();
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace BusinessApp.Model
+{
+    public enum SiteStatus
+    {
+        Approved = 0,
+        Pending = 1,
+        Rejected = 2
+    }
+}

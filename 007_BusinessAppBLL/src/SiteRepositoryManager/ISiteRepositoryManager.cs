@@ -1,0 +1,6 @@
+namespace SiteRepositoryManager.BLL.Manager
+{
+    public interface ISiteRepositoryManager
+    {
+    }
+}

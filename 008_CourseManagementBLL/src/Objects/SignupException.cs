@@ -1,0 +1,11 @@
+using System;
+
+namespace CourseManagement.BLL.Objects
+{
+    public class SignupException : Exception
+    {
+        public SignupException(string message) : base(message)
+        {
+        }
+    }
+}
