@@ -1,5 +1,6 @@
 // Build step (DESIGN.md, Data): System.Data.SQLite.EF6 1.0.115.5 calls SQLiteConnection.ParseConnectionString(string, bool, bool),
 // which System.Data.SQLite 2.0.4 has only with a fourth bool (strict). Writes a copy whose call passes false as the fourth argument.
+// The provider also reads back generated keys with last_rows_affected(), a function 2.0.4 no longer registers: SQLite's own changes() says the same.
 using System;
 using System.IO;
 using System.Linq;
@@ -10,6 +11,10 @@ var module = ModuleDefinition.ReadModule(args[0]);
 foreach (var method in module.Types.SelectMany(t => t.Methods).Where(m => m.HasBody))
 {
     var il = method.Body.GetILProcessor();
+    foreach (var text in method.Body.Instructions.Where(i => i.OpCode == OpCodes.Ldstr && ((string)i.Operand).Contains("last_rows_affected()")))
+    {
+        text.Operand = ((string)text.Operand).Replace("last_rows_affected()", "changes()");
+    }
     foreach (var call in method.Body.Instructions.Where(i => i.Operand is MethodReference r && r.Name == "ParseConnectionString" && r.Parameters.Count == 3).ToList())
     {
         var target = (MethodReference)call.Operand;
