@@ -5,7 +5,7 @@ cd "$(dirname "$0")"
 root="$(pwd)"
 dotnet build tests/Meldevia.Tests -nologo -v q -clp:ErrorsOnly
 dotnet build stubs/CloudStandIn -nologo -v q -clp:ErrorsOnly
-trap 'stubs/CloudStandIn/standin.sh stop "$root/.run/tests"' EXIT
+trap '"$root"/stubs/CloudStandIn/standin.sh stop "$root/.run/tests"' EXIT
 stubs/CloudStandIn/standin.sh start tests/Meldevia.Tests/Data/directory.json 44301 "$root/.run/tests"
 packages="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')"
 cd tests
