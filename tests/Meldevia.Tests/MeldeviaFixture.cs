@@ -1,9 +1,9 @@
 using System;
-using System.Collections.Specialized;
 using System.Configuration;
 using System.IO;
-using System.Reflection;
 using Autofac;
+using Briretro.BLL.IoC;
+using Briretro.BLL.Managers;
 using Briretro.DAL.EF.DAL;
 using GUI.Web;
 using SharePointStandIn;
@@ -35,26 +35,48 @@ namespace Meldevia.Tests
 
         public T Resolve<T>()
         {
-            return Container.Resolve<T>();
+            return Ioc.Container.Resolve<T>();
         }
 
         /// <summary>
-        /// Sets an app setting until the returned object is disposed.
+        /// Overrides an app setting, for what is resolved through Ioc, until the returned object is disposed.
         /// </summary>
         public static IDisposable Setting(string key, string value)
         {
-            var settings = ConfigurationManager.AppSettings;
-            var readOnly = typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.Instance | BindingFlags.NonPublic);
-            readOnly.SetValue(settings, false);
-            var old = settings[key];
-            settings[key] = value;
-            return new Restore(() => settings[key] = old);
+            var previous = Ioc.Container;
+            var settings = new Settings(previous.Resolve<IAppSettingsManager>(), key, value);
+            var scope = previous.BeginLifetimeScope(b => b.RegisterInstance<IAppSettingsManager>(settings));
+            Ioc.Container = scope;
+            return new Restore(() =>
+            {
+                Ioc.Container = previous;
+                scope.Dispose();
+            });
         }
 
         public void Dispose()
         {
             Container.Dispose();
             File.Delete(_databaseFile);
+        }
+
+        private class Settings : IAppSettingsManager
+        {
+            private readonly IAppSettingsManager _settings;
+            private readonly string _key;
+            private readonly string _value;
+
+            public Settings(IAppSettingsManager settings, string key, string value)
+            {
+                _settings = settings;
+                _key = key;
+                _value = value;
+            }
+
+            public string GetAppSetting(string key)
+            {
+                return key == _key ? _value : _settings.GetAppSetting(key);
+            }
         }
 
         private class Restore : IDisposable

@@ -1,8 +1,9 @@
 using System;
-using System.Configuration;
 using System.Linq;
 using System.Web.Http;
 using System.Web.Http.Controllers;
+using Briretro.BLL.IoC;
+using Briretro.BLL.Managers;
 using Briretro.BLL.Objects;
 
 namespace Briretro.BLL.Attributes
@@ -22,7 +23,7 @@ namespace Briretro.BLL.Attributes
 
         public static bool IsMember(string loginName, MeldeviaRole role)
         {
-            var members = ConfigurationManager.AppSettings["MeldeviaRole:" + role] ?? "";
+            var members = Ioc.Resolve<IAppSettingsManager>().GetAppSetting("MeldeviaRole:" + role) ?? "";
             return !string.IsNullOrEmpty(loginName) && members.Split(';').Any(m => string.Equals(m.Trim(), loginName, StringComparison.OrdinalIgnoreCase));
         }
 
