@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.IO;
 using System.Threading;
 using System.Web;
@@ -66,8 +65,8 @@ namespace GUI.Web
                     typeof(NoticeboardReachSyncEngine.Managers.NewsSyncManager).Assembly)
                 .AsSelf()
                 .AsImplementedInterfaces();
-            var settings = ConfigurationManager.AppSettings;
-            builder.Register(c => new AzureAD(settings["AzureTenantName"], settings["ClientId"], settings["ClientSecret"])).AsSelf().As<IAzureAD>();
+            var settings = new AppSettingsManager();
+            builder.Register(c => new AzureAD(settings.GetAppSetting("AzureTenantName"), settings.GetAppSetting("ClientId"), settings.GetAppSetting("ClientSecret"))).AsSelf().As<IAzureAD>();
             var container = builder.Build();
             Ioc.Container = container;
             var initialized = MapperInitialized.Value;
@@ -92,7 +91,7 @@ namespace GUI.Web
             }
             using (var db = new MeldeviaContainer())
             {
-                db.Version_Application.Add(new Version_Application { ClientId = ConfigurationManager.AppSettings["ClientId"] });
+                db.Version_Application.Add(new Version_Application { ClientId = new AppSettingsManager().GetAppSetting("ClientId") });
                 db.SaveChanges();
             }
         }

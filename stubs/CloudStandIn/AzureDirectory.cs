@@ -77,7 +77,7 @@ public class AzureDirectory
 
     private int Top(IDictionary<string, string> query)
     {
-        return Math.Min(query.TryGetValue("$top", out var top) ? int.Parse(top) : 100, _pageSize);
+        return query.TryGetValue("$top", out var top) ? Math.Min(int.Parse(top), _pageSize) : 100;
     }
 
     private (int, JsonNode) Page(IEnumerable<JsonObject> items, IDictionary<string, string> query, string nextLink)

@@ -34,7 +34,7 @@ public static class Graph
         for (var section = await reader.ReadNextSectionAsync(); section != null; section = await reader.ReadNextSectionAsync())
         {
             var requestLine = (await new StreamReader(section.Body).ReadLineAsync()).Split(' ');
-            var uri = new Uri(requestLine[1]);
+            var uri = new Uri(new Uri("https://localhost"), requestLine[1]);
             var path = uri.AbsolutePath.Substring(uri.AbsolutePath.IndexOf('/', 1) + 1);
             var query = QueryHelpers.ParseQuery(uri.Query).ToDictionary(q => q.Key, q => (string)q.Value);
             var (status, json) = directory.Handle(requestLine[0], path, query, "");

@@ -41,15 +41,6 @@ app.MapPost("/{tenant}/oauth2/token", (HttpRequest request) =>
 app.MapGet("/{tenant}/.well-known/openid-configuration", (HttpRequest request, string tenant) =>
     Results.Json(new { issuer = $"https://sts.windows.net/{directory.TenantId}/", token_endpoint = $"https://{request.Host}/{tenant}/oauth2/token" }));
 
-// The stand-in's own control: revoke every token issued so far, as when they expire.
-app.MapPost("/_standin/revoke", () =>
-{
-    lock (tokens)
-    {
-        tokens.Clear();
-    }
-});
-
 bool Authorized(HttpRequest request)
 {
     var header = (string)request.Headers.Authorization;
