@@ -31,11 +31,24 @@ namespace GUI.Web
         {
             EnsureDatabase(Server.MapPath("~/App_Data/Meldevia.db"), Server.MapPath("~/App_Data/Meldevia.sql"));
             var container = BuildContainer();
-            GlobalConfiguration.Configure(config =>
-            {
-                config.DependencyResolver = new AutofacDependencyResolver(container);
-                config.MapHttpAttributeRoutes();
-            });
+            GlobalConfiguration.Configure(config => Register(config, container));
+            StartTimers(container);
+        }
+
+        /// <summary>
+        /// Web API on the container, with attribute routes.
+        /// </summary>
+        public static void Register(HttpConfiguration config, ILifetimeScope container)
+        {
+            config.DependencyResolver = new AutofacDependencyResolver(container);
+            config.MapHttpAttributeRoutes();
+        }
+
+        /// <summary>
+        /// Starts one timer per timer job, every DefaultIntervalInMinutes.
+        /// </summary>
+        public static void StartTimers(ILifetimeScope container)
+        {
             var logger = container.Resolve<ILogger>();
             foreach (var job in container.Resolve<IEnumerable<IMeldeviaTimerJob>>())
             {
