@@ -143,9 +143,9 @@ namespace FAQ.BLL.Managers
                 FAQ_Set dbModel = db.FAQ_Set.Include(m => m.FAQ_View).FirstOrDefault(x => x.Id == setId);
                 if (dbModel != null)
                 {
-                    db.FAQ_Set.Remove(dbModel);
                     foreach (FAQ_View dbFaqView in dbModel.FAQ_View.ToList())
                         _cacheManager.Remove(ViewCacheKey + dbFaqView.WebpartId);
+                    db.FAQ_Set.Remove(dbModel);
                 }
 
                 db.SaveChanges();
