@@ -97,6 +97,23 @@ namespace Meldevia.Tests
         }
 
         [Fact]
+        public void TellsTheTagsTheSignedInUserFollows()
+        {
+            var erin = _fixture.Resolve<Briretro.BLL.Managers.IPrincipalManager>().EnsurePrincipal("erin@meldevia.com").PrincipalID;
+            using (var db = new MeldeviaContainer())
+            {
+                db.Database.ExecuteSqlCommand("insert into NB_Channel values (1, 'News'), (2, 'HR'), (3, 'IT'); insert into NB_View values (1, 'Notifications'), (2, 'Other');" +
+                    "insert into NB_ViewChannel values (1, 1), (1, 2), (2, 3); insert into NB_PrincipalChannel values (" + erin + ", 2), (" + erin + ", 3);");
+            }
+            var tags = JObject.Parse(Send(HttpMethod.Get, "notificationhub/v1/GetUserTags", "erin@meldevia.com").Content.ReadAsStringAsync().Result);
+            var t = "meldevia.onmicrosoft.com_NB_";
+            Assert.Equal(new[] { t + "ItemCreated_ChannelId_2", t + "ItemCommented_iEventTargetPrincipal_" + erin, t + "ItemLiked_iEventTargetAuthorPrincipal_" + erin,
+                t + "CommentLiked_iEventTargetAuthorPrincipal_" + erin, t + "CommentCommented_iEventTargetAuthorPrincipal_" + erin }, tags["FollowedTags"].Select(x => (string)x));
+            Assert.Equal(new[] { "ItemCreated", "ItemCommented", "ItemLiked", "CommentLiked", "CommentCommented" }.Select(e => t + e + "_iEventAuthorPrincipal_" + erin), tags["ExcludedTags"].Select(x => (string)x));
+            Assert.Equal(4, JObject.Parse(Send(HttpMethod.Get, "notificationhub/v1/GetUserTags", "frank@meldevia.com").Content.ReadAsStringAsync().Result)["FollowedTags"].Count());
+        }
+
+        [Fact]
         public void StartsEveryTimerJob()
         {
             var log = new StringWriter();
