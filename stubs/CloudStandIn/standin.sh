@@ -8,6 +8,7 @@ case "$1" in
 start)
     seed="$(cd "$(dirname "$2")" && pwd)/$(basename "$2")"; port="$3"; run="$4"
     mkdir -p "$run"
+    if curl -sk -o /dev/null "https://127.0.0.1:$port/"; then echo "port $port is already in use" >&2; exit 1; fi
     if [ ! -f "$run/cert.pem" ]; then
         openssl req -x509 -newkey rsa:2048 -nodes -keyout "$run/key.pem" -out "$run/cert.pem" -days 365 -subj "/CN=localhost/OU=Meldevia stand-in $(date +%s%N)" \
             -addext "subjectAltName=DNS:localhost,IP:127.0.0.1" -addext "basicConstraints=critical,CA:TRUE" 2>/dev/null

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using Briretro.DAL.EF.DAL;
@@ -103,6 +104,8 @@ namespace Meldevia.Tests
         public void SendsNothingWhenDisabledOrUnmapped()
         {
             Manager.PostReachNews(Item(44, 9)).Wait();
+            var data = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data/");
+            File.WriteAllText(data + "ReachDisabled.xml", File.ReadAllText(data + "ReachIntegration.xml").Replace("<enabled>true", "<enabled>false"));
             using (MeldeviaFixture.Setting("ReachIntegrationConfigFile", "Data/ReachDisabled.xml"))
             {
                 Manager.PostReachNews(Item(44, 1, 3)).Wait();
