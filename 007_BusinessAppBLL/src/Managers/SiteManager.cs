@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Briretro.BLL.Managers;
 using BusinessApp.BLL.Objects;
 using BusinessApp.DAL.UnitOfWork;
 using BusinessApp.Model;
@@ -10,12 +9,12 @@ namespace BusinessApp.BLL.Managers
     public class SiteManager : ISiteManager
     {
         private readonly IBusinessAppUnitOfWork _unitOfWork;
-        private readonly IRightsManager _rightsManager;
+        private readonly IInstanceManager _instanceManager;
 
-        public SiteManager(IBusinessAppUnitOfWork unitOfWork, IRightsManager rightsManager)
+        public SiteManager(IBusinessAppUnitOfWork unitOfWork, IInstanceManager instanceManager)
         {
             _unitOfWork = unitOfWork;
-            _rightsManager = rightsManager;
+            _instanceManager = instanceManager;
         }
 
         /// <summary>
@@ -23,8 +22,7 @@ namespace BusinessApp.BLL.Managers
         /// </summary>
         public IEnumerable<SiteDto> GetWhereUserHasAccess(int instanceId, SiteStatus status)
         {
-            var instance = _unitOfWork.GetRepository<BA_Instance>().GetByKey(instanceId);
-            if (instance == null || !_rightsManager.IsAdministrator(instance.Administrators.Select(a => a.PrincipalId)))
+            if (_instanceManager.GetInstanceById(instanceId, true) == null)
             {
                 return new SiteDto[0];
             }
