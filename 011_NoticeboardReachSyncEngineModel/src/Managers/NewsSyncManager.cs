@@ -68,7 +68,11 @@ namespace NoticeboardReachSyncEngine.Managers
         /// </summary>
         public List<ReachNewsConfigurationOutput> GetReachNewsConfiguration(IEnumerable<int> channels)
         {
-            var config = LoadConfig();
+            return GetReachNewsConfiguration(LoadConfig(), channels);
+        }
+
+        private static List<ReachNewsConfigurationOutput> GetReachNewsConfiguration(ReachConfig config, IEnumerable<int> channels)
+        {
             if (!string.Equals(config?.Enabled, "true", StringComparison.OrdinalIgnoreCase) || channels == null)
             {
                 return new List<ReachNewsConfigurationOutput>();
@@ -86,8 +90,9 @@ namespace NoticeboardReachSyncEngine.Managers
 
         private List<ReachNews> BuildReachNews(NoticeboardNews newsItem)
         {
-            var displayUrl = LoadConfig()?.DisplayURL ?? "";
-            return GetReachNewsConfiguration(newsItem.Channels).Select(c => new ReachNews
+            var config = LoadConfig();
+            var displayUrl = config?.DisplayURL ?? "";
+            return GetReachNewsConfiguration(config, newsItem.Channels).Select(c => new ReachNews
             {
                 Source = "Meldevia",
                 GroupId = c.ReachGroupId,
