@@ -39,7 +39,7 @@ public class AzureDirectory
                     return Page(_groups, query, "groups?");
                 case ("POST", 1, "users"):
                     return Create(JsonNode.Parse(body).AsObject());
-                case (_, 2, "users") when user == null:
+                case (_, _, "users") when s.Length > 1 && user == null:
                 case (_, _, "groups") when s.Length > 1 && group == null:
                     return (404, Graph.Error("Request_ResourceNotFound", $"Resource '{s[1]}' does not exist or one of its queried reference-property objects are not present."));
                 case ("GET", 2, "users"):

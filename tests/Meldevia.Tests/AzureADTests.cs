@@ -97,7 +97,8 @@ namespace Meldevia.Tests
                 Assert.Empty(AzureAD.SearchForGroups("Sales"));
             }
             Assert.Equal(new[] { "Sales Team", "Handbook Readers" }, AzureAD.GetUsersGroupDisplayName("dan@meldevia.com"));
-            Assert.Equal(new[] { "alice@meldevia.com" }, AzureAD.GetGroupUsers(new[] { Readers }).Single().Users.Select(u => u.userPrincipalName));
+            Assert.Null(AzureAD.GetUsersGroupIDs("ghost@meldevia.com"));
+            Assert.Equal(new[] { "alice@meldevia.com" }, AzureAD.GetGroupUsers(new[] { Readers, Guid.NewGuid() }).Single().Users.Select(u => u.userPrincipalName));
             Assert.Equal(new[] { "alice@meldevia.com", "dan@meldevia.com", Guest }, AzureAD.GetGroupUsers(new[] { Readers }, true).Single().Users.Select(u => u.userPrincipalName));
             Assert.Throws<NotSupportedException>(() => AzureAD.GetGroup("Sales Team"));
             Assert.Throws<NotSupportedException>(() => AzureAD.CreateGroup("x", "x"));

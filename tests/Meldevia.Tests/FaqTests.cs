@@ -115,6 +115,8 @@ namespace Meldevia.Tests
             _manager.AddOrUpdateSet(update);
             Assert.Equal("Updated", _manager.GetView("wp-3").FaqSet.Title);
             _manager.SetFAQSetAsGlobal(view.FaqSet.Id);
+            var global = _manager.GetView("wp-3");
+            Assert.Equal((true, true), (global.UseGlobalSet, global.FaqSet.IsGlobal));
             using (var db = new MeldeviaContainer())
             {
                 Assert.True(db.FAQ_View.Single(v => v.WebpartId == "wp-3").UseGlobalSet);

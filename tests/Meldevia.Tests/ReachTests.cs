@@ -27,6 +27,8 @@ namespace Meldevia.Tests
         public ReachTests(MeldeviaFixture fixture)
         {
             _fixture = fixture;
+            var data = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data/");
+            File.WriteAllText(data + "ReachDisabled.xml", File.ReadAllText(data + "ReachIntegration.xml").Replace("<enabled>true", "<enabled>false"));
         }
 
         private IReachSyncEngineConnectionManager Manager => _fixture.Resolve<IReachSyncEngineConnectionManager>();
@@ -89,6 +91,17 @@ namespace Meldevia.Tests
             Assert.Equal((posted[Group1], posted[Group2]), (updated[Group1], updated[Group2]));
             Assert.Equal(3, ReachNews(42).Count);
             Assert.All(ReachNews(42), n => Assert.Equal("Winter party, moved", (string)n["Contents"]["default"]["Title"]));
+            item = Item(42, 1);
+            using (MeldeviaFixture.Setting("ReachIntegrationConfigFile", "Data/ReachDisabled.xml"))
+            {
+                Assert.Empty(_fixture.Resolve<NewsSyncManager>().UpdateNoticeboardItemWithReach(item).Result);
+            }
+            Assert.Equal(3, ReachNews(42).Count);
+            Manager.UpdateReachNews(item).Wait();
+            Assert.Equal(new[] { Group1 }, ExternalIds(42).Keys);
+            Assert.Equal(new[] { posted[Group1] }, ReachNews(42).Select(n => (string)n["Id"]));
+            Manager.DeleteReachNews(Item(42, 1)).Wait();
+            Assert.Empty(ReachNews(42));
         }
 
         [Fact]
@@ -104,8 +117,6 @@ namespace Meldevia.Tests
         public void SendsNothingWhenDisabledOrUnmapped()
         {
             Manager.PostReachNews(Item(44, 9)).Wait();
-            var data = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data/");
-            File.WriteAllText(data + "ReachDisabled.xml", File.ReadAllText(data + "ReachIntegration.xml").Replace("<enabled>true", "<enabled>false"));
             using (MeldeviaFixture.Setting("ReachIntegrationConfigFile", "Data/ReachDisabled.xml"))
             {
                 Manager.PostReachNews(Item(44, 1, 3)).Wait();

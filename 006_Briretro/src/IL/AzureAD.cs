@@ -562,7 +562,7 @@ namespace Briretro.IL
 
         private IEnumerable<GetGroupWithMembersResult> ExpandAllMembersInGroups(List<GetGroupWithMembersResult> groups, HttpClient client, bool resolveMembersInSubGroups = false)
         {
-            foreach (var group in groups)
+            foreach (var group in groups.Where(g => g.objectType != null))
             {
                 var membersUrl = resolveMembersInSubGroups ? "transitiveMembers" : "members";
                 group.members = GetGroupMembers(client, GraphUrl + "/" + this.tenantName + "/", $"groups/{group.GetId}/{membersUrl}?$select=objectType,objectId,accountEnabled,department,displayName,mail,otherMails,userPrincipalName,domainAndSamAccount&$format=json&$top=999").ToArray();

@@ -32,7 +32,7 @@ namespace NoticeboardReachSyncEngine.Managers
         public async Task<List<ReachNews>> PostNoticeboardItemWithReach(NoticeboardNews newsItem)
         {
             var result = new List<ReachNews>();
-            foreach (var news in BuildReachNews(newsItem))
+            foreach (var news in BuildReachNews(LoadConfig(), newsItem))
             {
                 result.Add(await SendAsync(HttpMethod.Post, "news", news));
             }
@@ -40,17 +40,24 @@ namespace NoticeboardReachSyncEngine.Managers
         }
 
         /// <summary>
-        /// Changes the item's news at Reach (their ids are in the item's ExternalId); a newly mapped group gets a new news.
+        /// Changes the item's news at Reach (their ids are in the item's ExternalId); a newly mapped group gets a new news,
+        /// and the news of a group that the item's channels no longer map to is deleted.
         /// </summary>
         public async Task<List<ReachNews>> UpdateNoticeboardItemWithReach(NoticeboardNews newsItem)
         {
             var ids = ExternalIds(newsItem);
+            var config = LoadConfig();
+            var reachNews = BuildReachNews(config, newsItem);
             var result = new List<ReachNews>();
-            foreach (var news in BuildReachNews(newsItem))
+            foreach (var news in reachNews)
             {
                 result.Add(ids.TryGetValue(news.GroupId, out var id)
                     ? await SendAsync(HttpMethod.Put, "news/" + id, news)
                     : await SendAsync(HttpMethod.Post, "news", news));
+            }
+            foreach (var id in ids.Where(i => IsEnabled(config) && reachNews.All(n => n.GroupId != i.Key)).Select(i => i.Value))
+            {
+                await SendAsync(HttpMethod.Delete, "news/" + id, null);
             }
             return result;
         }
@@ -73,7 +80,7 @@ namespace NoticeboardReachSyncEngine.Managers
 
         private static List<ReachNewsConfigurationOutput> GetReachNewsConfiguration(ReachConfig config, IEnumerable<int> channels)
         {
-            if (!string.Equals(config?.Enabled, "true", StringComparison.OrdinalIgnoreCase) || channels == null)
+            if (!IsEnabled(config) || channels == null)
             {
                 return new List<ReachNewsConfigurationOutput>();
             }
@@ -88,9 +95,13 @@ namespace NoticeboardReachSyncEngine.Managers
                 .ToList();
         }
 
-        private List<ReachNews> BuildReachNews(NoticeboardNews newsItem)
+        private static bool IsEnabled(ReachConfig config)
         {
-            var config = LoadConfig();
+            return string.Equals(config?.Enabled, "true", StringComparison.OrdinalIgnoreCase);
+        }
+
+        private static List<ReachNews> BuildReachNews(ReachConfig config, NoticeboardNews newsItem)
+        {
             var displayUrl = config?.DisplayURL ?? "";
             return GetReachNewsConfiguration(config, newsItem.Channels).Select(c => new ReachNews
             {

@@ -48,7 +48,10 @@ namespace FAQ.BLL.Managers
             {
                 db.FAQ_Set.FirstOrDefault(f => f.Id == id).IsGlobal = true;
                 foreach(FAQ_View faqView in db.FAQ_View.Where(v => v.FAQ_Set.Id == id))
+                {
                     faqView.UseGlobalSet = true;
+                    _cacheManager.Remove(ViewCacheKey + faqView.WebpartId);
+                }
                 db.SaveChanges();
             }
         }
