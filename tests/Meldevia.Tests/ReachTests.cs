@@ -24,11 +24,15 @@ namespace Meldevia.Tests
         private const string Group3 = "90000000-0000-0000-0000-000000000003";
         private readonly MeldeviaFixture _fixture;
 
+        static ReachTests()
+        {
+            var data = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data/");
+            File.WriteAllText(data + "ReachDisabled.xml", File.ReadAllText(data + "ReachIntegration.xml").Replace("<enabled>true", "<enabled>false"));
+        }
+
         public ReachTests(MeldeviaFixture fixture)
         {
             _fixture = fixture;
-            var data = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data/");
-            File.WriteAllText(data + "ReachDisabled.xml", File.ReadAllText(data + "ReachIntegration.xml").Replace("<enabled>true", "<enabled>false"));
         }
 
         private IReachSyncEngineConnectionManager Manager => _fixture.Resolve<IReachSyncEngineConnectionManager>();
