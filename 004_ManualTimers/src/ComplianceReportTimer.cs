@@ -82,7 +82,7 @@ namespace Manual.Timers
                         //Sort by Page Hierarchy
                         userManualPages = userManualPages.OrderBy(p => p.Path).ToList();
                         
-                        string uploadFileName = web.Title + " " + t1.ToString("yyyy-MM-dd HH-mm") + ".csv";
+                        string uploadFileName = string.Join("_", web.Title.Split(System.IO.Path.GetInvalidFileNameChars())) + " " + t1.ToString("yyyy-MM-dd HH-mm") + ".csv";
                         string uploadFile = TempFilePath + "/" + uploadFileName;
                         
                         CreateCSVFile(uploadFile, userManualPages);
@@ -716,7 +716,7 @@ namespace Manual.Timers
         {
             value = value ?? "";
             string returnValue = value;
-            if (value.Contains(","))
+            if (value.IndexOfAny(new[] { ',', '"', '\r', '\n' }) >= 0)
             {
                 if (value.Contains("\""))
                 {

@@ -1,6 +1,7 @@
 // Stand-in for the cloud services Meldevia calls, which cannot be reached here, on 127.0.0.1 over HTTPS:
 // - Azure AD sign-in: client-credentials tokens (POST /{tenant}/oauth2/token) and /{tenant}/.well-known/openid-configuration;
-// - Azure AD Graph 1.6: the users, groups, members and $batch calls of Briretro.IL.AzureAD, with its $filter forms evaluated;
+// - Azure AD Graph 1.6: the users, groups, members and $batch calls of Briretro.IL.AzureAD, with its $filter forms evaluated,
+//   for tokens whose resource is this address;
 // - the Reach news API (/reach/api/news) and the notification hub's AddEvent (/api/AddEvent), which keep what they receive.
 // Its directory is seeded from the JSON file named on the command line and kept in memory.
 // Usage: CloudStandIn <directory.json> <port> <cert.pem> <key.pem>
@@ -41,12 +42,12 @@ app.MapPost("/{tenant}/oauth2/token", (HttpRequest request) =>
 app.MapGet("/{tenant}/.well-known/openid-configuration", (HttpRequest request, string tenant) =>
     Results.Json(new { issuer = $"https://sts.windows.net/{directory.TenantId}/", token_endpoint = $"https://{request.Host}/{tenant}/oauth2/token" }));
 
-bool Authorized(HttpRequest request)
+bool Authorized(HttpRequest request, string resource = null)
 {
     var header = (string)request.Headers.Authorization;
     lock (tokens)
     {
-        return header != null && header.StartsWith("Bearer ") && tokens.ContainsKey(header.Substring(7));
+        return header != null && header.StartsWith("Bearer ") && tokens.TryGetValue(header.Substring(7), out var audience) && (resource == null || audience == resource);
     }
 }
 
@@ -104,7 +105,7 @@ app.Map("/reach/api/{**path}", async (HttpRequest request, string path) =>
 
 app.Map("/{tenant}/{**path}", async (HttpContext context, string tenant, string path) =>
 {
-    if (!Authorized(context.Request))
+    if (!Authorized(context.Request, $"https://{context.Request.Host}"))
     {
         await Graph.Write(context.Response, 401, Graph.Error("Authentication_MissingOrMalformed", "Access Token missing or malformed."));
         return;

@@ -39,6 +39,11 @@ namespace Meldevia.Tests
         {
             Assert.Equal("Company", AzureAD.GetTenantDetails().value.Single().objectType);
             Assert.Equal("3c1e5f2a-7b44-4d0e-9a6c-1f2e3d4c5b6a", Utilities.GetTenantID("meldevia.onmicrosoft.com"));
+            using (MeldeviaFixture.Setting("AzureADLoginUrl", "https://localhost:1"))
+            {
+                Assert.Equal("", Utilities.GetTenantID("retry.onmicrosoft.com"));
+            }
+            Assert.Equal("3c1e5f2a-7b44-4d0e-9a6c-1f2e3d4c5b6a", Utilities.GetTenantID("retry.onmicrosoft.com"));
         }
 
         [Fact]
@@ -98,6 +103,7 @@ namespace Meldevia.Tests
             }
             Assert.Equal(new[] { "Sales Team", "Handbook Readers" }, AzureAD.GetUsersGroupDisplayName("dan@meldevia.com"));
             Assert.Null(AzureAD.GetUsersGroupIDs("ghost@meldevia.com"));
+            Assert.Empty(AzureAD.GetUsersGroupDisplayName("ghost@meldevia.com"));
             Assert.Equal(new[] { "alice@meldevia.com" }, AzureAD.GetGroupUsers(new[] { Readers, Guid.NewGuid() }).Single().Users.Select(u => u.userPrincipalName));
             Assert.Equal(new[] { "alice@meldevia.com", "dan@meldevia.com", Guest }, AzureAD.GetGroupUsers(new[] { Readers }, true).Single().Users.Select(u => u.userPrincipalName));
             Assert.Throws<NotSupportedException>(() => AzureAD.GetGroup("Sales Team"));
@@ -117,7 +123,7 @@ namespace Meldevia.Tests
         [Fact]
         public void CachesTheTokenAndRenewsItAfterAFailingCall()
         {
-            const string key = "Authenticate:https://graph.windows.net";
+            const string key = "Authenticate:" + StandIn + ":meldevia.onmicrosoft.com:6f1c2a7e-3b7d-4c55-9a41-2f0d6c1e8b90";
             var cache = _fixture.Resolve<ICacheManager>();
             AzureAD.GetGroups();
             var token = cache.ExecuteCached<string>(() => throw new InvalidOperationException(), CacheDuration.Long, key);
@@ -127,6 +133,10 @@ namespace Meldevia.Tests
             cache.ExecuteCached(() => "{\"AccessTokenType\":\"Bearer\",\"AccessToken\":\"expired\"}", CacheDuration.Long, key);
             Assert.Equal(4, AzureAD.GetGroups().Count());
             Assert.Equal(token, cache.ExecuteCached<string>(() => null, CacheDuration.Long, key));
+            cache.Remove(key);
+            cache.ExecuteCached(() => "{\"AccessTokenType\":\"Bearer\",\"AccessToken\":\"expired\"}", CacheDuration.Long, key);
+            Assert.Equal("Alice Andersen", AzureAD.GetUsers(new[] { "alice@meldevia.com" }).Single().displayName);
+            Assert.ThrowsAny<Exception>(() => new AzureAD("meldevia.onmicrosoft.com", "unknown-client", "x").GetGroups());
         }
 
         [Fact]

@@ -103,6 +103,7 @@ namespace Meldevia.Tests
                 new MetadataDefinitionDto { Id = 2, Name = "Cost", Type = "number" },
                 new MetadataDefinitionDto { Id = 3, Name = "Still locked", Type = "number" }
             }, true);
+            instances.UpdateMedataDefnitions(1, new[] { new MetadataDefinitionDto { Id = 2, Name = "Cost", Type = "number" } }, true);
             var definitions = instances.GetMetadataDefinitions(1).OrderBy(d => d.Id).ToList();
             Assert.Equal(new[] { "W365CM_Startdate", "Cost", "Locked", "Room" }, definitions.Select(d => d.Name));
             Assert.Equal(new[] { "Start", null, "Still locked", null }, definitions.Select(d => d.DisplayName));

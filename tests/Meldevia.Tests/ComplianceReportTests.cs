@@ -70,6 +70,11 @@ namespace Meldevia.Tests
             Assert.Contains("Folder 'Compliance' isn't found for web 'https://meldevia.sharepoint.com/sites/news' including its patents", log);
             Assert.Contains("Site collection 'https://meldevia.sharepoint.com/sites/gone' has error", log);
             Assert.Contains("Documents/Compliance/" + file.Name + " successfully generated.", log);
+            var web = _fixture.Tenant.Sites[0].Webs[0];
+            web.Title = "Health/Safety";
+            _fixture.Resolve<IEnumerable<IMeldeviaTimerJob>>().Single().Execute();
+            web.Title = "Handbook";
+            Assert.Equal(1, web.Lists[1].RootFolder.Folders[0].Files.RemoveAll(f => f.Name.StartsWith("Health_Safety ")));
         }
 
         [Fact]

@@ -47,14 +47,14 @@ namespace Meldevia.Tests
             var global = _manager.AddOrUpdateSet(Set("Company", true, true));
             var listed = _manager.GetSets(false).Where(s => s.Id == hr.Id || s.Id == global.Id).ToList();
             Assert.Equal(new[] { "Company", "HR" }, listed.Select(s => s.Title));
-            Assert.Equal(new[] { "root", "Pay", "Leave" }, listed[1].Categories.Select(c => c.Title));
+            Assert.Equal(new[] { "root", "Leave", "Pay" }, listed[1].Categories.Select(c => c.Title));
             Assert.Equal(new[] { "Leave", "Pay" }, listed[0].Categories.Select(c => c.Title));
             Assert.Equal(new[] { 0, 1 }, listed[0].Categories.Select(c => c.Order));
-            Assert.Equal(new[] { "Holidays?", "Sick?" }, listed[1].Categories[2].Questions.Select(q => q.Question));
-            Assert.Equal("Calendar", listed[1].Categories[2].Questions[0].ModernIcon.Icon);
-            Assert.Null(listed[1].Categories[1].Questions[0].ModernIcon);
-            Assert.False(listed[1].Categories[2].ShowShowAllButton);
-            Assert.True(listed[1].Categories[1].ShowShowAllButton);
+            Assert.Equal(new[] { "Holidays?", "Sick?" }, listed[1].Categories[1].Questions.Select(q => q.Question));
+            Assert.Equal("Calendar", listed[1].Categories[1].Questions[0].ModernIcon.Icon);
+            Assert.Null(listed[1].Categories[2].Questions[0].ModernIcon);
+            Assert.False(listed[1].Categories[1].ShowShowAllButton);
+            Assert.True(listed[1].Categories[2].ShowShowAllButton);
             Assert.DoesNotContain(_manager.GetSets(true), s => s.Id == hr.Id);
             Assert.Contains(_manager.GetSets(true), s => s.Id == global.Id);
 

@@ -56,7 +56,7 @@ namespace Briretro.IL
         private string LoginUrl => appSettingsManager.Value.GetAppSetting("AzureADLoginUrl") ?? DefaultLoginUrl;
         private string GraphUrl => appSettingsManager.Value.GetAppSetting("AzureADGraphUrl") ?? "https://graph.windows.net";
 
-        private string CacheKey = "Authenticate:https://graph.windows.net";
+        private string CacheKey => $"Authenticate:{GraphUrl}:{this.tenantName}:{this.appPrincipalId}";
 
         private const int MAXRETRIES = 1;
 
@@ -90,7 +90,7 @@ namespace Briretro.IL
 
                 ClientCredential clientCredential = new ClientCredential(this.appPrincipalId, this.password);
 
-                AuthenticationResult result = authenticationContext.AcquireTokenAsync("https://graph.windows.net", clientCredential).Result;
+                AuthenticationResult result = authenticationContext.AcquireTokenAsync(GraphUrl, clientCredential).Result;
                 return JsonConvert.SerializeObject(new AuthResult { AccessTokenType = result.AccessTokenType, AccessToken = result.AccessToken });
             }, CacheDuration.Custom(new TimeSpan(1, 0, 0, 0)), CacheKey));
         }
@@ -207,7 +207,7 @@ namespace Briretro.IL
                         }
                         else
                         {
-                            var txt = new System.IO.StreamReader(((WebException)(object)e).Response.GetResponseStream()).ReadToEnd();
+                            var txt = e is WebException webException && webException.Response != null ? new System.IO.StreamReader(webException.Response.GetResponseStream()).ReadToEnd() : "";
                             if (string.IsNullOrEmpty(txt))
                             {
                                 txt = e.Message;
@@ -314,7 +314,7 @@ namespace Briretro.IL
                         }
                         else
                         {
-                            var txt = new System.IO.StreamReader(((WebException)(object)e).Response.GetResponseStream()).ReadToEnd();
+                            var txt = e is WebException webException && webException.Response != null ? new System.IO.StreamReader(webException.Response.GetResponseStream()).ReadToEnd() : "";
                             if (string.IsNullOrEmpty(txt))
                             {
                                 txt = e.Message;
@@ -384,7 +384,7 @@ namespace Briretro.IL
             {
                 List<string> results = new List<string>();
                 List<Guid> ids = new List<Guid>();
-                ids.AddRange(GetUsersGroupIDs(email));
+                ids.AddRange(GetUsersGroupIDs(email) ?? new Guid[0]);
                 foreach (Guid id in ids)
                 {
                     using (System.IO.StreamReader s = new System.IO.StreamReader(GetWebClient("application/json").OpenRead(String.Format(AzureADGetGroupInfoURL, id.ToString()))))
@@ -674,90 +674,93 @@ namespace Briretro.IL
             {
                 return new List<UserDetails>();
             }
-            try
+            return ExecuteWithCachedAuthentication(() =>
             {
-                var filterEquals = new List<string>();
-
-                foreach (var userPrincipalName in loginNames)
+                try
                 {
-                    if (Utilities.IsExternal(userPrincipalName, appSettingsManager.Value, featureToggleManager.Value))
+                    var filterEquals = new List<string>();
+
+                    foreach (var userPrincipalName in loginNames)
                     {
-                        var filterEmail = userPrincipalName.Contains("#") ? userPrincipalName.Substring(0, userPrincipalName.IndexOf("#")) : userPrincipalName;
-                        filterEquals.Add($"startswith(userPrincipalName,'{FilterLiteral(filterEmail)}')");
-                        filterEquals.Add($"startswith(userPrincipalName,'{FilterLiteral(filterEmail.Replace("@", "_"))}')");
-                    }
-                    else
-                    {
-                        filterEquals.Add($"userPrincipalName eq '{FilterLiteral(userPrincipalName)}'");
-                    }
-                }
-
-                List<string> users = new List<string>();
-
-                for (int i = 0; i < filterEquals.Count(); i = i + 10)
-                {
-                    string eqtoken = filterEquals.Skip<string>(i).Take(10).Aggregate((a, b) => a + " or " + b);
-                    users.Add(string.Format(AzureADUsersWithFilterURL, eqtoken));
-                }
-
-
-
-                List<UserDetails> tempResult = new List<UserDetails>();
-
-                using (HttpClient client = GetHttpClient())
-                {
-                    for (int i = 0; i < users.Count; i = i + 5)
-                    {
-                        MultipartContent multipartContentcontent = new MultipartContent("mixed", "batch_" + Guid.NewGuid().ToString());
-                        users.Skip(i).Take(5).ToList().ForEach(u =>
+                        if (Utilities.IsExternal(userPrincipalName, appSettingsManager.Value, featureToggleManager.Value))
                         {
-                            var httpMessageContent = new HttpMessageContent(new HttpRequestMessage(HttpMethod.Get, u));
-
-                            httpMessageContent.Headers.ContentType = new MediaTypeHeaderValue("application/http");
-                            httpMessageContent.Headers.Add("Content-Transfer-Encoding", "binary");
-
-                            multipartContentcontent.Add(httpMessageContent);
-                        });
-
-                        HttpRequestMessage batchRequest = new HttpRequestMessage(HttpMethod.Post, $"{GraphUrl}/{this.tenantName}/$batch?api-version=1.6");
-
-                        batchRequest.Content = multipartContentcontent;
-
-                        var batchResults = client.SendAsync(batchRequest).Result.Content.ReadAsMultipartAsync().Result;
-
-                        foreach (var batchcontent in batchResults.Contents)
+                            var filterEmail = userPrincipalName.Contains("#") ? userPrincipalName.Substring(0, userPrincipalName.IndexOf("#")) : userPrincipalName;
+                            filterEquals.Add($"startswith(userPrincipalName,'{FilterLiteral(filterEmail)}')");
+                            filterEquals.Add($"startswith(userPrincipalName,'{FilterLiteral(filterEmail.Replace("@", "_"))}')");
+                        }
+                        else
                         {
-                            if (batchcontent.Headers.ContentType.MediaType.Equals("application/http", StringComparison.OrdinalIgnoreCase))
+                            filterEquals.Add($"userPrincipalName eq '{FilterLiteral(userPrincipalName)}'");
+                        }
+                    }
+
+                    List<string> users = new List<string>();
+
+                    for (int i = 0; i < filterEquals.Count(); i = i + 10)
+                    {
+                        string eqtoken = filterEquals.Skip<string>(i).Take(10).Aggregate((a, b) => a + " or " + b);
+                        users.Add(string.Format(AzureADUsersWithFilterURL, eqtoken));
+                    }
+
+
+
+                    List<UserDetails> tempResult = new List<UserDetails>();
+
+                    using (HttpClient client = GetHttpClient())
+                    {
+                        for (int i = 0; i < users.Count; i = i + 5)
+                        {
+                            MultipartContent multipartContentcontent = new MultipartContent("mixed", "batch_" + Guid.NewGuid().ToString());
+                            users.Skip(i).Take(5).ToList().ForEach(u =>
                             {
+                                var httpMessageContent = new HttpMessageContent(new HttpRequestMessage(HttpMethod.Get, u));
 
-                                if (!batchcontent.Headers.ContentType.Parameters.Any(p => p.Name.Equals("msgtype", StringComparison.OrdinalIgnoreCase) &&
-                                                                                          p.Value.Equals("response", StringComparison.OrdinalIgnoreCase)))
+                                httpMessageContent.Headers.ContentType = new MediaTypeHeaderValue("application/http");
+                                httpMessageContent.Headers.Add("Content-Transfer-Encoding", "binary");
+
+                                multipartContentcontent.Add(httpMessageContent);
+                            });
+
+                            HttpRequestMessage batchRequest = new HttpRequestMessage(HttpMethod.Post, $"{GraphUrl}/{this.tenantName}/$batch?api-version=1.6");
+
+                            batchRequest.Content = multipartContentcontent;
+
+                            var batchResults = client.SendAsync(batchRequest).Result.Content.ReadAsMultipartAsync().Result;
+
+                            foreach (var batchcontent in batchResults.Contents)
+                            {
+                                if (batchcontent.Headers.ContentType.MediaType.Equals("application/http", StringComparison.OrdinalIgnoreCase))
                                 {
-                                    batchcontent.Headers.ContentType.Parameters.Add(new NameValueHeaderValue("msgtype", "response"));
+
+                                    if (!batchcontent.Headers.ContentType.Parameters.Any(p => p.Name.Equals("msgtype", StringComparison.OrdinalIgnoreCase) &&
+                                                                                              p.Value.Equals("response", StringComparison.OrdinalIgnoreCase)))
+                                    {
+                                        batchcontent.Headers.ContentType.Parameters.Add(new NameValueHeaderValue("msgtype", "response"));
+                                    }
                                 }
-                            }
-                            using (System.IO.StreamReader s = new System.IO.StreamReader(batchcontent.ReadAsHttpResponseMessageAsync().Result.Content.ReadAsStreamAsync().Result))
-                            using (JsonReader jsonReader = new JsonTextReader(s))
-                            {
-                                var result = new JsonSerializer().Deserialize<GetAllUsersResult>(jsonReader);
-                                tempResult.AddRange(result.value);
+                                using (System.IO.StreamReader s = new System.IO.StreamReader(batchcontent.ReadAsHttpResponseMessageAsync().Result.Content.ReadAsStreamAsync().Result))
+                                using (JsonReader jsonReader = new JsonTextReader(s))
+                                {
+                                    var result = new JsonSerializer().Deserialize<GetAllUsersResult>(jsonReader);
+                                    tempResult.AddRange(result.value);
+                                }
                             }
                         }
                     }
+
+
+                    return tempResult;
                 }
-
-
-                return tempResult;
-            }
-            catch (WebException e)
-            {
-                if (e.Message.Contains("404"))
+                catch (WebException e)
                 {
-                    return new List<UserDetails>();
-                }
+                    if (e.Message.Contains("404"))
+                    {
+                        return new List<UserDetails>();
+                    }
 
-                throw e;
-            }
+                    throw e;
+                }
+            });
         }
 
         private class AuthResult

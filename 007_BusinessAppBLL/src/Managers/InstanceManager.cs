@@ -91,7 +91,7 @@ namespace BusinessApp.BLL.Managers
                 {
                     var repo = _unitOfWork.GetRepository<BA_SiteType>();
                     var siteTypes = repo.Query().Where(s => s.InstanceId == instanceId).ToList();
-                    foreach (var y in siteTypes)
+                    foreach (var y in siteTypes.Where(s => !s.MetadataDefinitionAssociations.Any(a => a.BA_MetadataDefinition == existingDefn)))
                     {   
                         y.MetadataDefinitionAssociations.Add(new BA_SiteTypeMetadataDefinition() { BA_MetadataDefinition = existingDefn, SortOrder = y.MetadataDefinitionAssociations.Count });
                     }
@@ -149,7 +149,7 @@ namespace BusinessApp.BLL.Managers
 
         public IEnumerable<PrincipalDto> GetSiteCreationPermissions(int instanceId)
         {
-            var principalIds = GetInstanceById(instanceId, true).SiteCreators.Select(s => s.PrincipalId).ToList();
+            var principalIds = GetInstanceById(instanceId, true)?.SiteCreators.Select(s => s.PrincipalId).ToList() ?? new List<int>();
             if (!principalIds.Any()) return new PrincipalDto[0];
 
             return _principalManager.GetPrincipalByIds(principalIds);
@@ -158,6 +158,7 @@ namespace BusinessApp.BLL.Managers
         public void SaveSiteCreationPermissions(int instanceId, IEnumerable<PrincipalDto> principals)
         {
             var instance = GetInstanceById(instanceId, true);
+            if (instance == null) return;
             var principalIds = _principalManager.EnsurePrincipals(principals).Select(p => p.PrincipalID).ToList();
             
             instance.SiteCreators.Clear();

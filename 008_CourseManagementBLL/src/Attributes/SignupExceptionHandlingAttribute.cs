@@ -16,7 +16,7 @@ namespace CourseManagement.BLL.Attributes
             {
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(string.Format(
+                    Content = new StringContent(string.Format("{0}",
                         actionExecutedContext.Exception.Message))
                 });
             }

@@ -343,6 +343,7 @@ namespace CourseManagement.BLL.Managers
                     case "Teacher":
 
                         var dmTeacher = data.Teachers.FirstOrDefault();
+                        name = email = String.Empty;
 
                         if (dmTeacher != null)
                         {
@@ -365,6 +366,7 @@ namespace CourseManagement.BLL.Managers
                     case "Organizor":
 
                         var dmOrganizor = data.Organizors.FirstOrDefault();
+                        name = email = String.Empty;
 
                         if (dmOrganizor != null)
                         {

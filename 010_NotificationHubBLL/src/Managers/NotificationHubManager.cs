@@ -52,7 +52,7 @@ namespace NotificationHub.BLL.Managers
             if (eventNotification == null)
                 return;
 
-            var client = new HttpClient
+            using var client = new HttpClient
             {
                 DefaultRequestHeaders = {
                         Authorization = new AuthenticationHeaderValue("Bearer", _accessToken.Value)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Entity;
@@ -30,7 +31,7 @@ namespace Briretro.BLL.Utilities
     {
 
 
-        private static Dictionary<string, string> _tenantCache = new Dictionary<string, string>();
+        private static ConcurrentDictionary<string, string> _tenantCache = new ConcurrentDictionary<string, string>();
 
         public static void QueueBackgroundWorkItem(Action<CancellationToken> action)
         {
@@ -71,12 +72,11 @@ namespace Briretro.BLL.Utilities
 
                     var item = JsonConvert.DeserializeAnonymousType(jsonData, example);
                     tenantId = item.issuer.Substring(item.issuer.TrimEnd("/".ToCharArray()).LastIndexOf("/")).Trim("/".ToCharArray());
+                    _tenantCache[azureTenantname] = tenantId;
 
                 }
             }
             catch (Exception) { }
-            _tenantCache.Remove(azureTenantname);
-            _tenantCache.Add(azureTenantname, tenantId);
 
             return tenantId;
         }
@@ -152,7 +152,7 @@ namespace Briretro.BLL.Utilities
                             .Replace("Å", "Aa")
                             .Replace("å", "aa");
             result = System.Text.RegularExpressions.Regex.Replace(result, @"^_*", "");
-            System.Text.RegularExpressions.Regex rgx = new System.Text.RegularExpressions.Regex("[^A-z0-9-]", System.Text.RegularExpressions.RegexOptions.IgnoreCase |
+            System.Text.RegularExpressions.Regex rgx = new System.Text.RegularExpressions.Regex("[^A-Za-z0-9-]", System.Text.RegularExpressions.RegexOptions.IgnoreCase |
                 System.Text.RegularExpressions.RegexOptions.IgnorePatternWhitespace |
                 System.Text.RegularExpressions.RegexOptions.CultureInvariant);
             return rgx.Replace(result, "_");

@@ -113,9 +113,7 @@ namespace FAQ.BLL.Managers
                 }
                 else
                 {
-                    var temp = model.Categories[0];
-                    model.Categories.Add(temp);
-                    model.Categories[0] = rootCategory;
+                    model.Categories.Insert(0, rootCategory);
                 }
             }
             return model.Categories.Select(x => new FAQ_Category
