@@ -500,6 +500,7 @@ namespace Manual.Timers
                         List<MeldeviaUser> allUsers = new List<MeldeviaUser>();
 
                         sitecollectionContext = this.GetContext(site);
+                        using var siteContext = sitecollectionContext;
                         sitecollectionContext.Load(sitecollectionContext.Web.SiteGroups);
                         sitecollectionContext.ExecuteQuery();
 
@@ -543,6 +544,7 @@ namespace Manual.Timers
                     List<MeldeviaUser> allSitecollectionUsers = new List<MeldeviaUser>();
 
                     sitecollectionContext = this.GetContext(site);
+                    using var siteContext = sitecollectionContext;
                     sitecollectionContext.Load(sitecollectionContext.Web.SiteUsers);
                     sitecollectionContext.ExecuteQuery();
 
