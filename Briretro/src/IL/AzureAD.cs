@@ -439,13 +439,13 @@ namespace Briretro.IL
                 if (!string.IsNullOrEmpty(prefixes))
                 {
                     var term = FilterLiteral(searchTerm);
-                    var curr_filter = $"startswith(displayName,'{term}') or startswith(mail,'{term}')";
+                    var searchFilter = $"startswith(displayName,'{term}') or startswith(mail,'{term}')";
 
                     var p = prefixes.Split(new char[] { ';', ',', '|' }, StringSplitOptions.RemoveEmptyEntries);
 
                     url = String.Format(AzureADSearchForGroupsWithPrefixUrl,
                         p.Select(x => $"startswith(displayName,'{FilterLiteral(x)}')").Aggregate((x, y) => x + " or " + y),
-                        curr_filter,
+                        searchFilter,
                         p.Select(x => $"startswith(displayName,'{FilterLiteral(x + searchTerm)}')").Aggregate((x, y) => x + " or " + y)
                      );
                 }
@@ -694,12 +694,12 @@ namespace Briretro.IL
                         }
                     }
 
-                    List<string> users = new List<string>();
+                    List<string> userUrls = new List<string>();
 
                     for (int i = 0; i < filterEquals.Count(); i = i + 10)
                     {
                         string eqtoken = filterEquals.Skip<string>(i).Take(10).Aggregate((a, b) => a + " or " + b);
-                        users.Add(string.Format(AzureADUsersWithFilterURL, eqtoken));
+                        userUrls.Add(string.Format(AzureADUsersWithFilterURL, eqtoken));
                     }
 
 
@@ -708,22 +708,22 @@ namespace Briretro.IL
 
                     using (HttpClient client = GetHttpClient())
                     {
-                        for (int i = 0; i < users.Count; i = i + 5)
+                        for (int i = 0; i < userUrls.Count; i = i + 5)
                         {
-                            MultipartContent multipartContentcontent = new MultipartContent("mixed", "batch_" + Guid.NewGuid().ToString());
-                            users.Skip(i).Take(5).ToList().ForEach(u =>
+                            MultipartContent multipartContent = new MultipartContent("mixed", "batch_" + Guid.NewGuid().ToString());
+                            userUrls.Skip(i).Take(5).ToList().ForEach(u =>
                             {
                                 var httpMessageContent = new HttpMessageContent(new HttpRequestMessage(HttpMethod.Get, u));
 
                                 httpMessageContent.Headers.ContentType = new MediaTypeHeaderValue("application/http");
                                 httpMessageContent.Headers.Add("Content-Transfer-Encoding", "binary");
 
-                                multipartContentcontent.Add(httpMessageContent);
+                                multipartContent.Add(httpMessageContent);
                             });
 
                             HttpRequestMessage batchRequest = new HttpRequestMessage(HttpMethod.Post, $"{GraphUrl}/{this.tenantName}/$batch?api-version=1.6");
 
-                            batchRequest.Content = multipartContentcontent;
+                            batchRequest.Content = multipartContent;
 
                             var batchResults = client.SendAsync(batchRequest).Result.Content.ReadAsMultipartAsync().Result;
 

@@ -168,7 +168,7 @@ namespace FAQ.BLL.Managers
                         IsGlobal = dbModel.IsGlobal,
                         Categories = dbModel.FAQ_Category.Select(c =>
                         {
-                            var dto1 = new CategoryDto
+                            var categoryDto = new CategoryDto
                             {
                                 Id = c.Id,
                                 IsRoot = c.IsRoot,
@@ -176,7 +176,7 @@ namespace FAQ.BLL.Managers
                                 Title = c.Title,
                                 Order = c.Order,
                             };
-                            dto1.Questions = c.FAQ_Question.Select(q => new QuestionDto()
+                            categoryDto.Questions = c.FAQ_Question.Select(q => new QuestionDto()
                             {
                                 Answer = q.Answer,
                                 Question = q.Question,
@@ -186,8 +186,8 @@ namespace FAQ.BLL.Managers
                                 IsTopFAQ = q.IsTopFAQ,
                                 Order = q.Order,
                             }).OrderBy(g => g.Order).ToList();
-                            dto1.ShowShowAllButton = c.FAQ_Question.FirstOrDefault(x => !x.IsTopFAQ) != null;
-                            return (dto1);
+                            categoryDto.ShowShowAllButton = c.FAQ_Question.FirstOrDefault(x => !x.IsTopFAQ) != null;
+                            return (categoryDto);
                         }).OrderBy(x => x.Order).ToList()
                     };
 
@@ -247,7 +247,7 @@ namespace FAQ.BLL.Managers
             return _cacheManager.ExecuteCached(() =>
             {
                 ViewDto dto = null;
-                Guid SetId = Guid.Empty;
+                Guid setId = Guid.Empty;
                 using (MeldeviaContainer db = new MeldeviaContainer())
                 {
                     FAQ_View dbView = db.FAQ_View.Include(w => w.FAQ_Set).FirstOrDefault(c => c.WebpartId == webpartId);
@@ -260,12 +260,12 @@ namespace FAQ.BLL.Managers
                             UseGlobalSet = dbView.UseGlobalSet,
                             WebpartId = dbView.WebpartId
                         };
-                        SetId = dbView.FAQ_Set.Id;
+                        setId = dbView.FAQ_Set.Id;
                     }
                 }
                 if (dto != null)
                 {
-                    SetDto faqSet = GetSet(SetId);
+                    SetDto faqSet = GetSet(setId);
                     if (faqSet == null)
                         return null;
                     dto.FaqSet = faqSet;
@@ -295,10 +295,10 @@ namespace FAQ.BLL.Managers
             dbModel.WebpartId = model.WebpartId;
             dbModel.LastUpdated = DateTime.UtcNow;
             dbModel.PageUrl = model.PageUrl;
-            FAQ_Set OldSet = dbModel.FAQ_Set;
-            if (!OldSet.IsGlobal)
+            FAQ_Set oldSet = dbModel.FAQ_Set;
+            if (!oldSet.IsGlobal)
             {
-                DeleteSet(OldSet.Id);
+                DeleteSet(oldSet.Id);
             }
 
             if (!model.UseGlobalSet)
@@ -309,7 +309,7 @@ namespace FAQ.BLL.Managers
             }
             dbModel.FAQ_Set = db.FAQ_Set.FirstOrDefault(x => x.Id == model.FaqSet.Id);
 
-            if (!OldSet.IsGlobal)
+            if (!oldSet.IsGlobal)
                 db.FAQ_View.Add(dbModel);
 
             db.SaveChanges();

@@ -64,7 +64,7 @@ namespace Manual.Timers
         {
             try
             {
-                DateTime t1 = DateTime.Now;
+                DateTime startTime = DateTime.Now;
                 this._logger.Info("Running " + this.Name);
 
                 IDictionary<string, ComplianceReport> userHandBookPagesCollection = GetUserHandBookPages();
@@ -82,7 +82,7 @@ namespace Manual.Timers
                         //Sort by Page Hierarchy
                         userManualPages = userManualPages.OrderBy(p => p.Path).ToList();
                         
-                        string uploadFileName = string.Join("_", web.Title.Split(System.IO.Path.GetInvalidFileNameChars())) + " " + t1.ToString("yyyy-MM-dd HH-mm") + ".csv";
+                        string uploadFileName = string.Join("_", web.Title.Split(System.IO.Path.GetInvalidFileNameChars())) + " " + startTime.ToString("yyyy-MM-dd HH-mm") + ".csv";
                         string uploadFile = TempFilePath + "/" + uploadFileName;
                         
                         CreateCSVFile(uploadFile, userManualPages);
@@ -438,24 +438,24 @@ namespace Manual.Timers
 
                 for (int i = 0; i < mustReadUsers.Length; i += 2)
                 {
-                    string Department = (mustReadUsers[i] ?? "").Trim();
-                    string UserAccount = (mustReadUsers[i + 1] ?? "").Trim();
+                    string department = (mustReadUsers[i] ?? "").Trim();
+                    string accountName = (mustReadUsers[i + 1] ?? "").Trim();
 
-                    if (Department.ToLower() != "everyone")
+                    if (department.ToLower() != "everyone")
                     {
-                        if (UserAccount.Contains("membership"))
+                        if (accountName.Contains("membership"))
                         {
-                            string[] accountSegmentString = UserAccount.Split(new char[] { '|' });
+                            string[] accountSegmentString = accountName.Split(new char[] { '|' });
                             string email = accountSegmentString[accountSegmentString.Length - 1]?.Trim();
                             var user = allUsers.FirstOrDefault(u => u.Email == email);
                             if (user == null)
                             {
-                                allUsers.Add(new MeldeviaUser() { Name = Department, AccountName = UserAccount, Email = email, Department = "" });
+                                allUsers.Add(new MeldeviaUser() { Name = department, AccountName = accountName, Email = email, Department = "" });
                             }
                         }
-                        else if (UserAccount.Contains("rolemanager"))
+                        else if (accountName.Contains("rolemanager"))
                         {
-                            if (UserAccount.Contains(sitecollectionUsernamePrefix))
+                            if (accountName.Contains(sitecollectionUsernamePrefix))
                             {
                                 foreach (var siteUser in this.GetSiteUsers(sitecollectionContext, site))
                                 {
@@ -463,19 +463,19 @@ namespace Manual.Timers
                                     string email = !string.IsNullOrEmpty(siteUser.Email) ? siteUser.Email : userAccount[userAccount.Length - 1];
                                     if (allUsers.FirstOrDefault(u => u.AccountName == siteUser.AccountName) == null)
                                     {
-                                        allUsers.Add(new MeldeviaUser() { Name = siteUser.Name, AccountName = siteUser.AccountName, Email = email, Department = Department });
+                                        allUsers.Add(new MeldeviaUser() { Name = siteUser.Name, AccountName = siteUser.AccountName, Email = email, Department = department });
                                     }
                                 }
                             }
                             else
                             {
-                                foreach (var groupUser in this.GetSiteUsersByGroup(sitecollectionContext, site, Department))
+                                foreach (var groupUser in this.GetSiteUsersByGroup(sitecollectionContext, site, department))
                                 {
                                     string[] userAccount = groupUser.AccountName.Split('|');
                                     string email = !string.IsNullOrEmpty(groupUser.Email) ? groupUser.Email : userAccount[userAccount.Length - 1];
                                     if (allUsers.FirstOrDefault(u => u.AccountName == groupUser.AccountName) == null)
                                     {
-                                        allUsers.Add(new MeldeviaUser() { Name = groupUser.Name, AccountName = groupUser.AccountName, Email = email, Department = Department });
+                                        allUsers.Add(new MeldeviaUser() { Name = groupUser.Name, AccountName = groupUser.AccountName, Email = email, Department = department });
                                     }
                                 }
                             }

@@ -62,9 +62,9 @@ namespace Briretro.BLL.Utilities
             var tenantId = "";
             try
             {
-                using (var Client = new WebClient())
+                using (var client = new WebClient())
                 {
-                    var jsonData = Client.DownloadString((Ioc.Resolve<IAppSettingsManager>().GetAppSetting("AzureADLoginUrl") ?? "https://login.windows.net") + "/" + azureTenantname + "/.well-known/openid-configuration");
+                    var jsonData = client.DownloadString((Ioc.Resolve<IAppSettingsManager>().GetAppSetting("AzureADLoginUrl") ?? "https://login.windows.net") + "/" + azureTenantname + "/.well-known/openid-configuration");
                     var example = new
                     {
                         issuer = ""
@@ -210,7 +210,7 @@ namespace Briretro.BLL.Utilities
         }
 
 
-        public static IDictionary<string, string> GetTermCustomProperties(ClientContext clientContext, string termId, string termName)
+        public static IDictionary<string, string> GetTermCustomProperties(ClientContext clientContext, string termSetId, string termName)
         {
             try
             {
@@ -219,7 +219,7 @@ namespace Briretro.BLL.Utilities
                 clientContext.ExecuteQueryRetry();
                 TermStore termStore = session.GetDefaultKeywordsTermStore();
                 clientContext.ExecuteQueryRetry();
-                TermSet set = termStore.GetTermSet(new Guid(termId));
+                TermSet set = termStore.GetTermSet(new Guid(termSetId));
                 clientContext.Load(set);
                 clientContext.ExecuteQueryRetry();
                 TermCollection allTerms = set.GetAllTerms();
@@ -400,7 +400,7 @@ namespace Briretro.BLL.Utilities
 
 
 
-        public static List<string> GetTermsNames(ClientContext clientContext, string termId)
+        public static List<string> GetTermsNames(ClientContext clientContext, string termSetId)
         {
             try
             {
@@ -409,7 +409,7 @@ namespace Briretro.BLL.Utilities
                 clientContext.ExecuteQueryRetry();
                 var termStore = session.GetDefaultKeywordsTermStore();
                 clientContext.ExecuteQueryRetry();
-                var set = termStore.GetTermSet(new Guid(termId));
+                var set = termStore.GetTermSet(new Guid(termSetId));
                 clientContext.Load(set);
                 clientContext.ExecuteQueryRetry();
                 TermCollection allTerms = set.GetAllTerms();
