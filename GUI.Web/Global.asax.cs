@@ -82,7 +82,7 @@ namespace GUI.Web
             builder.Register(c => new AzureAD(settings.GetAppSetting("AzureTenantName"), settings.GetAppSetting("ClientId"), settings.GetAppSetting("ClientSecret"))).AsSelf().As<IAzureAD>();
             var container = builder.Build();
             Ioc.Container = container;
-            var initialized = MapperInitialized.Value;
+            _ = MapperInitialized.Value;
             return container;
         }
 

@@ -489,15 +489,12 @@ namespace Briretro.IL
                     }
 
                     // then on those user groups get all their user members
-                    response = groupIds.Select(id => new { id, currentGroup = groupsAndSubGroups.FirstOrDefault(g => g.GetId.Equals(id)) }).Where(a => a.currentGroup != null).Select(a => new
+                    response = groupIds.Select(id => new { id, currentGroup = groupsAndSubGroups.FirstOrDefault(g => g.GetId.Equals(id)) }).Where(a => a.currentGroup != null).Select(a => new GroupWithUsers
                     {
-                        adGroup = new GroupWithUsers
-                        {
-                            Id = a.id,
-                            Name = a.currentGroup.displayName,
-                            Users = new List<UserDetails>(a.currentGroup.members.Where(m => m.objectType == "User"))
-                        }
-                    }).Select(a => a.adGroup).ToList();
+                        Id = a.id,
+                        Name = a.currentGroup.displayName,
+                        Users = new List<UserDetails>(a.currentGroup.members.Where(m => m.objectType == "User"))
+                    }).ToList();
                 }
 
                 return response;
@@ -698,7 +695,7 @@ namespace Briretro.IL
 
                     for (int i = 0; i < filterEquals.Count(); i = i + 10)
                     {
-                        string eqtoken = filterEquals.Skip<string>(i).Take(10).Aggregate((a, b) => a + " or " + b);
+                        string eqtoken = filterEquals.Skip(i).Take(10).Aggregate((a, b) => a + " or " + b);
                         userUrls.Add(string.Format(AzureADUsersWithFilterURL, eqtoken));
                     }
 

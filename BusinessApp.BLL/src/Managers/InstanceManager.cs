@@ -127,7 +127,7 @@ namespace BusinessApp.BLL.Managers
 
                 foreach (var dr in definitions[0])
                 {
-                    (metadataDefinitionDtos.First(r => r.Id == (int)dr["MetadataDefinition_Id"])).NumberOfUsages = Convert.ToInt32(dr["count"]);
+                    metadataDefinitionDtos.First(r => r.Id == (int)dr["MetadataDefinition_Id"]).NumberOfUsages = Convert.ToInt32(dr["count"]);
                 }
             }
 

@@ -16,8 +16,7 @@ namespace CourseManagement.BLL.Attributes
             {
                 throw new HttpResponseException(new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
-                    Content = new StringContent(string.Format("{0}",
-                        actionExecutedContext.Exception.Message))
+                    Content = new StringContent(actionExecutedContext.Exception.Message)
                 });
             }
             

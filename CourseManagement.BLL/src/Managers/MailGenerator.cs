@@ -263,8 +263,6 @@ namespace CourseManagement.BLL.Managers
    
             foreach (Match match in r.Matches(template))
             {
-                string format = match.Groups[1].Value;
-
                 if (doNotParseVariables.Contains(match.Value))
                 {
                     continue;
@@ -281,9 +279,7 @@ namespace CourseManagement.BLL.Managers
                             MetadataHelper.DefaultMetadata dm;
                             if (MetadataHelper.DefaultMetadata.TryParse(values[0].Replace(MetadataHelper.AppPrefix, ""), out dm))
                             {
-                                MetadataHelper.MetadataValueObj tmp = MetadataHelper.GetMetadataValue(data.SiteMetadata, dm);
-
-                                dt = tmp.DateValue;
+                                dt = MetadataHelper.GetMetadataValue(data.SiteMetadata, dm).DateValue;
                             }
                             else
                             {

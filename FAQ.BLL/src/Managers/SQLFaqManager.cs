@@ -77,9 +77,8 @@ namespace FAQ.BLL.Managers
         {
             using (MeldeviaContainer dbContainer = new MeldeviaContainer())
             {
-                FAQ_Set dbSet = null;
                 model.Id = Guid.NewGuid();
-                dbSet = new FAQ_Set()
+                FAQ_Set dbSet = new FAQ_Set()
                 {
                     Id = model.Id,
                     IsGlobal = model.IsGlobal,
@@ -187,7 +186,7 @@ namespace FAQ.BLL.Managers
                                 Order = q.Order,
                             }).OrderBy(g => g.Order).ToList();
                             categoryDto.ShowShowAllButton = c.FAQ_Question.FirstOrDefault(x => !x.IsTopFAQ) != null;
-                            return (categoryDto);
+                            return categoryDto;
                         }).OrderBy(x => x.Order).ToList()
                     };
 

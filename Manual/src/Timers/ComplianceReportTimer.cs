@@ -324,8 +324,7 @@ namespace Manual.Timers
                                 break;
                             case Microsoft.SharePoint.Client.Utilities.PrincipalType.SecurityGroup:
                             case Microsoft.SharePoint.Client.Utilities.PrincipalType.SharePointGroup:
-                                string sitecollectionUsernamePrefix = "";
-                                sitecollectionUsernamePrefix = "c:0!.s|windows";
+                                string sitecollectionUsernamePrefix = "c:0!.s|windows";
                                 if (principal.LoginName.Contains(sitecollectionUsernamePrefix))
                                 {
                                     foreach (var siteUser in this.GetAllUsersExceptExternal(clientContext, siteCollectionUrl))
@@ -430,8 +429,7 @@ namespace Manual.Timers
             List<MeldeviaUser> allUsers = new List<MeldeviaUser>();
             try
             {
-                string sitecollectionUsernamePrefix = "";
-                sitecollectionUsernamePrefix = "c:0!.s|windows";
+                string sitecollectionUsernamePrefix = "c:0!.s|windows";
 
                 mustReadBy = mustReadBy ?? "";
                 string[] mustReadUsers = mustReadBy.Split(new string[] { " | " }, StringSplitOptions.RemoveEmptyEntries);
@@ -585,11 +583,10 @@ namespace Manual.Timers
                     {
                         if (list.BaseType == BaseType.DocumentLibrary)
                         {
-                            var docList = list;
-                            clientContext.Load(docList, doc => doc.RootFolder, doc => doc.RootFolder.Folders);
+                            clientContext.Load(list, doc => doc.RootFolder, doc => doc.RootFolder.Folders);
                             clientContext.ExecuteQueryRetry();
 
-                            Folder rootComplianceFolder = docList.RootFolder.Folders.FirstOrDefault(f => f.Name.ToLower() == this.DocumentLibraryFolderName.ToLower());
+                            Folder rootComplianceFolder = list.RootFolder.Folders.FirstOrDefault(f => f.Name.ToLower() == this.DocumentLibraryFolderName.ToLower());
 
                             if (rootComplianceFolder != null)
                             {
