@@ -30,7 +30,7 @@ namespace CourseManagement.BLL.Managers
 
         public static string GetInternalRoleName(DefaultRole role)
         {
-            return string.Format("W365CM_{0}", role.ToString());
+            return string.Format("{0}{1}", MetadataHelper.AppPrefix, role.ToString());
         }
 
         public static bool IsInSiteRole(int principalId, IEnumerable<SiteRoleDto> siteRoles, DefaultRole role)
