@@ -1,4 +1,4 @@
-// Build step (DESIGN.md, Data): System.Data.SQLite.EF6 1.0.115.5 calls SQLiteConnection.ParseConnectionString(string, bool, bool),
+// Build step: System.Data.SQLite.EF6 1.0.115.5 calls SQLiteConnection.ParseConnectionString(string, bool, bool),
 // which System.Data.SQLite 2.0.4 has only with a fourth bool (strict). Writes a copy whose call passes false as the fourth argument.
 // The provider also reads back generated keys with last_rows_affected(), a function 2.0.4 no longer registers: SQLite's own changes() says the same.
 using System;
