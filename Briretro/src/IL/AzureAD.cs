@@ -419,8 +419,8 @@ namespace Briretro.IL
 
                     if (!string.IsNullOrEmpty(domains))
                     {
-                        var d = domains.Split(new char[] { ';', ',', '|' }, StringSplitOptions.RemoveEmptyEntries);
-                        users = users.Where(u => d.Count(domain => u.userPrincipalName.EndsWith(domain, StringComparison.InvariantCultureIgnoreCase)) > 0).ToArray();
+                        var domainList = domains.Split(new char[] { ';', ',', '|' }, StringSplitOptions.RemoveEmptyEntries);
+                        users = users.Where(u => domainList.Count(domain => u.userPrincipalName.EndsWith(domain, StringComparison.InvariantCultureIgnoreCase)) > 0).ToArray();
                     }
 
                     return users;
@@ -441,12 +441,12 @@ namespace Briretro.IL
                     var term = FilterLiteral(searchTerm);
                     var searchFilter = $"startswith(displayName,'{term}') or startswith(mail,'{term}')";
 
-                    var p = prefixes.Split(new char[] { ';', ',', '|' }, StringSplitOptions.RemoveEmptyEntries);
+                    var prefixList = prefixes.Split(new char[] { ';', ',', '|' }, StringSplitOptions.RemoveEmptyEntries);
 
                     url = String.Format(AzureADSearchForGroupsWithPrefixUrl,
-                        p.Select(x => $"startswith(displayName,'{FilterLiteral(x)}')").Aggregate((x, y) => x + " or " + y),
+                        prefixList.Select(x => $"startswith(displayName,'{FilterLiteral(x)}')").Aggregate((x, y) => x + " or " + y),
                         searchFilter,
-                        p.Select(x => $"startswith(displayName,'{FilterLiteral(x + searchTerm)}')").Aggregate((x, y) => x + " or " + y)
+                        prefixList.Select(x => $"startswith(displayName,'{FilterLiteral(x + searchTerm)}')").Aggregate((x, y) => x + " or " + y)
                      );
                 }
 

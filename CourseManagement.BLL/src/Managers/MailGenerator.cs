@@ -413,13 +413,13 @@ namespace CourseManagement.BLL.Managers
                         break;
                     case "DateTime":
 
-                        string[] values2 = match.Groups[2].Value.Split(new string[] { "::" }, StringSplitOptions.RemoveEmptyEntries);
+                        string[] functionAndFormat = match.Groups[2].Value.Split(new string[] { "::" }, StringSplitOptions.RemoveEmptyEntries);
                         string dtFormat = "s";
                         string function = match.Groups[2].Value;
-                        if (values2.Length > 1)
+                        if (functionAndFormat.Length > 1)
                         {
-                            function = values2[0];
-                            dtFormat = values2[1];
+                            function = functionAndFormat[0];
+                            dtFormat = functionAndFormat[1];
                         }
 
                         switch (function)

@@ -403,14 +403,14 @@ namespace Manual.Timers
                 query.SelectProperties.Add("ListItemId");
 
                 SearchExecutor searchExecutor = new SearchExecutor(clientContext);
-                var res = searchExecutor.ExecuteQuery(query);
+                var results = searchExecutor.ExecuteQuery(query);
                 clientContext.ExecuteQueryRetry();
 
-                resultRows = resultRows.Concat(res.Value[0].ResultRows);
+                resultRows = resultRows.Concat(results.Value[0].ResultRows);
 
-                if (res.Value[0].TotalRows > startRow + 500)
+                if (results.Value[0].TotalRows > startRow + query.RowLimit)
                 {
-                    return this.SearchForMustReadPages(clientContext, startRow + 500, resultRows, siteUrl);
+                    return this.SearchForMustReadPages(clientContext, startRow + query.RowLimit, resultRows, siteUrl);
                 }
                 else
                 {
