@@ -202,7 +202,7 @@ namespace FAQ.BLL.Managers
                 IEnumerable<FAQ_Set> query = null;
                 if (onlyGlobal)
                 {
-                    query = dbContainer.FAQ_Set.Where(x => x.IsGlobal == true);
+                    query = dbContainer.FAQ_Set.Where(x => x.IsGlobal);
                 }
                 else
                 {

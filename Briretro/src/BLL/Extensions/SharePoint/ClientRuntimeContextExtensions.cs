@@ -18,7 +18,7 @@ namespace Briretro.BLL.Extensions.SharePoint
                     context.ExecuteQuery();
                     return;
                 }
-                catch (WebException e) when (attempt < retryCount && e.Response is HttpWebResponse response && ((int)response.StatusCode == 429 || (int)response.StatusCode == 503))
+                catch (WebException e) when (attempt < retryCount && e.Response is HttpWebResponse response && ((int)response.StatusCode == 429 || response.StatusCode == HttpStatusCode.ServiceUnavailable))
                 {
                     Thread.Sleep(delayMilliseconds * attempt);
                 }
