@@ -21,8 +21,8 @@ namespace CorporateNews.BLL.Controllers
         [MeldeviaRoleMembersOnly(Briretro.BLL.Objects.MeldeviaRole.Administrator)]
         public HttpResponseMessage DownloadTeamsApp()
         {
-            string sampleFileDirectory = GetPathToTeamsAppFiles();
-            MemoryStream zipFile = this.BuildZipFileMemoryStream(sampleFileDirectory);
+            string teamsAppDirectory = GetPathToTeamsAppFiles();
+            MemoryStream zipFile = this.BuildZipFileMemoryStream(teamsAppDirectory);
 
             var streamContent = new PushStreamContent((outputStream, content, context) =>
             {
@@ -74,10 +74,10 @@ namespace CorporateNews.BLL.Controllers
                     var fileName = Path.GetFileName(filePath);
                     var zipArchiveEntry = archive.CreateEntry(fileName);
                     using (var zipStream = zipArchiveEntry.Open())
-                    using (var fs = new StreamWriter(zipStream))
+                    using (var writer = new StreamWriter(zipStream))
                     {
                         byte[] content = File.ReadAllBytes(filePath);
-                        fs.BaseStream.Write(content, 0, content.Length);
+                        writer.BaseStream.Write(content, 0, content.Length);
                     }
                 }
             }

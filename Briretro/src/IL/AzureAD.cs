@@ -155,10 +155,10 @@ namespace Briretro.IL
                     while (usersResponse.odatanextLink != null)
                     {
                         string skipToken = usersResponse.odatanextLink.Substring(usersResponse.odatanextLink.IndexOf("$skiptoken=") + "$skiptoken=".Length);
-                        using (System.IO.StreamReader t = new System.IO.StreamReader(GetWebClient("application/json").OpenRead(AzureADGetUsersURL + "&$skiptoken=" + skipToken)))
-                        using (JsonReader jsonReader2 = new JsonTextReader(t))
+                        using (System.IO.StreamReader nextPageReader = new System.IO.StreamReader(GetWebClient("application/json").OpenRead(AzureADGetUsersURL + "&$skiptoken=" + skipToken)))
+                        using (JsonReader nextPageJsonReader = new JsonTextReader(nextPageReader))
                         {
-                            usersResponse = new JsonSerializer().Deserialize<GetAllUsersResult>(jsonReader2);
+                            usersResponse = new JsonSerializer().Deserialize<GetAllUsersResult>(nextPageJsonReader);
                             cloudUsers.AddRange(usersResponse.value);
                         }
                     }
@@ -701,7 +701,7 @@ namespace Briretro.IL
 
 
 
-                    List<UserDetails> tempResult = new List<UserDetails>();
+                    List<UserDetails> users = new List<UserDetails>();
 
                     using (HttpClient client = GetHttpClient())
                     {
@@ -739,14 +739,14 @@ namespace Briretro.IL
                                 using (JsonReader jsonReader = new JsonTextReader(s))
                                 {
                                     var result = new JsonSerializer().Deserialize<GetAllUsersResult>(jsonReader);
-                                    tempResult.AddRange(result.value);
+                                    users.AddRange(result.value);
                                 }
                             }
                         }
                     }
 
 
-                    return tempResult;
+                    return users;
                 }
                 catch (WebException e)
                 {

@@ -23,9 +23,9 @@ namespace BusinessApp.BLL.Managers
         private readonly IRightsManager _rightsManager;
         private readonly ISharepointContextFactory _sharepointContextFactory;
 
-        public InstanceManager(IBusinessAppUnitOfWork model, ISiteRepositoryManager siteRepositoryManager, IPrincipalManager principalManager, IRightsManager rightsManager, ISharepointContextFactory sharepointContextFactory)
+        public InstanceManager(IBusinessAppUnitOfWork unitOfWork, ISiteRepositoryManager siteRepositoryManager, IPrincipalManager principalManager, IRightsManager rightsManager, ISharepointContextFactory sharepointContextFactory)
         {
-            _unitOfWork = model;
+            _unitOfWork = unitOfWork;
             _siteRepositoryManager = siteRepositoryManager;
             _principalManager = principalManager;
             _rightsManager = rightsManager;
@@ -52,14 +52,14 @@ namespace BusinessApp.BLL.Managers
             if (instance == null) return;
 
             // Apply changes and push to all existing site types?
-            foreach (var x in metadataDefs)
+            foreach (var metadataDef in metadataDefs)
             {
-                var mdefRepo = _unitOfWork.GetRepository<BA_MetadataDefinition>();
-                var existingDefn = mdefRepo.GetByKey(x.Id);
+                var metadataDefinitionRepository = _unitOfWork.GetRepository<BA_MetadataDefinition>();
+                var existingDefn = metadataDefinitionRepository.GetByKey(metadataDef.Id);
                 if (existingDefn == null)
                 {   //new metadata defn
-                    existingDefn = AutoMapper.Mapper.Map<BA_MetadataDefinition>(x);
-                    mdefRepo.Add(existingDefn);
+                    existingDefn = AutoMapper.Mapper.Map<BA_MetadataDefinition>(metadataDef);
+                    metadataDefinitionRepository.Add(existingDefn);
                     instance.MetadataDefinitions.Add(existingDefn);
                 }
                 else
@@ -68,32 +68,32 @@ namespace BusinessApp.BLL.Managers
                     {   //Update ALL Columns
                         if (existingDefn.CanBeDeleted())
                         {
-                            existingDefn.Name = x.Name;
+                            existingDefn.Name = metadataDef.Name;
                         }
                         else
                         {
-                            existingDefn.SetDisplayName(x.Name);
+                            existingDefn.SetDisplayName(metadataDef.Name);
                         }
-                        existingDefn.Type = x.Type;
-                        existingDefn.Definition = x.Definition;
-                        existingDefn.Required = x.Required;
-                        existingDefn.HideOnDisplayForm = x.HideOnDisplayForm;
-                        existingDefn.HideOnEditForm = x.HideOnEditForm;
-                        existingDefn.HideOnNewForm = x.HideOnNewForm;
+                        existingDefn.Type = metadataDef.Type;
+                        existingDefn.Definition = metadataDef.Definition;
+                        existingDefn.Required = metadataDef.Required;
+                        existingDefn.HideOnDisplayForm = metadataDef.HideOnDisplayForm;
+                        existingDefn.HideOnEditForm = metadataDef.HideOnEditForm;
+                        existingDefn.HideOnNewForm = metadataDef.HideOnNewForm;
                     }
                     else
                     {   // Only Allow Changing Displayname
-                        existingDefn.SetDisplayName(x.Name);
+                        existingDefn.SetDisplayName(metadataDef.Name);
                     }
                 }
                 // update into all existing site types
                 if (pushToExistingTypes)
                 {
-                    var repo = _unitOfWork.GetRepository<BA_SiteType>();
-                    var siteTypes = repo.Query().Where(s => s.InstanceId == instanceId).ToList();
-                    foreach (var y in siteTypes.Where(s => !s.MetadataDefinitionAssociations.Any(a => a.BA_MetadataDefinition == existingDefn)))
+                    var siteTypeRepository = _unitOfWork.GetRepository<BA_SiteType>();
+                    var siteTypes = siteTypeRepository.Query().Where(s => s.InstanceId == instanceId).ToList();
+                    foreach (var siteType in siteTypes.Where(s => !s.MetadataDefinitionAssociations.Any(a => a.BA_MetadataDefinition == existingDefn)))
                     {   
-                        y.MetadataDefinitionAssociations.Add(new BA_SiteTypeMetadataDefinition() { BA_MetadataDefinition = existingDefn, SortOrder = y.MetadataDefinitionAssociations.Count });
+                        siteType.MetadataDefinitionAssociations.Add(new BA_SiteTypeMetadataDefinition() { BA_MetadataDefinition = existingDefn, SortOrder = siteType.MetadataDefinitionAssociations.Count });
                     }
                 }
             }

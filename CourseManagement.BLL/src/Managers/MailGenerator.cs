@@ -208,9 +208,9 @@ namespace CourseManagement.BLL.Managers
                         }
                         else
                         {
-                            TimeZoneInfo tzo = TimeZoneInfo.FindSystemTimeZoneById(values[2]);
-                            string t = TimeZoneInfo.ConvertTimeFromUtc(date.UtcDateTime, tzo).ToString(values[1]);
-                            result = result.Replace(match.Value, t);
+                            TimeZoneInfo timeZone = TimeZoneInfo.FindSystemTimeZoneById(values[2]);
+                            string zonedDate = TimeZoneInfo.ConvertTimeFromUtc(date.UtcDateTime, timeZone).ToString(values[1]);
+                            result = result.Replace(match.Value, zonedDate);
                         }
 
                     }
@@ -338,13 +338,13 @@ namespace CourseManagement.BLL.Managers
 
                     case "Teacher":
 
-                        var dmTeacher = data.Teachers.FirstOrDefault();
+                        var teacher = data.Teachers.FirstOrDefault();
                         name = email = String.Empty;
 
-                        if (dmTeacher != null)
+                        if (teacher != null)
                         {
-                            name = dmTeacher.DisplayName;
-                            email = dmTeacher.Email;
+                            name = teacher.DisplayName;
+                            email = teacher.Email;
                         }
 
                         switch (match.Groups[2].Value)
@@ -361,13 +361,13 @@ namespace CourseManagement.BLL.Managers
 
                     case "Organizor":
 
-                        var dmOrganizor = data.Organizors.FirstOrDefault();
+                        var organizor = data.Organizors.FirstOrDefault();
                         name = email = String.Empty;
 
-                        if (dmOrganizor != null)
+                        if (organizor != null)
                         {
-                            name = dmOrganizor.DisplayName;
-                            email = dmOrganizor.Email;
+                            name = organizor.DisplayName;
+                            email = organizor.Email;
                         }
 
                         switch (match.Groups[2].Value)
