@@ -74,10 +74,9 @@ namespace CorporateNews.BLL.Controllers
                     var fileName = Path.GetFileName(filePath);
                     var zipArchiveEntry = archive.CreateEntry(fileName);
                     using (var zipStream = zipArchiveEntry.Open())
-                    using (var writer = new StreamWriter(zipStream))
                     {
                         byte[] content = File.ReadAllBytes(filePath);
-                        writer.BaseStream.Write(content, 0, content.Length);
+                        zipStream.Write(content, 0, content.Length);
                     }
                 }
             }

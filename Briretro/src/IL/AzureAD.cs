@@ -92,7 +92,7 @@ namespace Briretro.IL
 
                 AuthenticationResult result = authenticationContext.AcquireTokenAsync(GraphUrl, clientCredential).Result;
                 return JsonConvert.SerializeObject(new AuthResult { AccessTokenType = result.AccessTokenType, AccessToken = result.AccessToken });
-            }, CacheDuration.Custom(new TimeSpan(1, 0, 0, 0)), CacheKey));
+            }, CacheDuration.Long, CacheKey));
         }
 
         internal WebClient GetWebClient(string contentType = "application/json")
@@ -530,22 +530,22 @@ namespace Briretro.IL
 
                 batchRequest.Content = content;
 
-                var batchContent = client.SendAsync(batchRequest).Result.Content.ReadAsMultipartAsync().Result;
+                var batchResults = client.SendAsync(batchRequest).Result.Content.ReadAsMultipartAsync().Result;
 
                 // take the result of the batch api and conver to lambda objects
                 var results = new List<GetGroupWithMembersResult>();
-                foreach (var batchcontent in batchContent.Contents)
+                foreach (var responseContent in batchResults.Contents)
                 {
-                    if (batchcontent.Headers.ContentType.MediaType.Equals("application/http", StringComparison.OrdinalIgnoreCase))
+                    if (responseContent.Headers.ContentType.MediaType.Equals("application/http", StringComparison.OrdinalIgnoreCase))
                     {
 
-                        if (!batchcontent.Headers.ContentType.Parameters.Any(p => p.Name.Equals("msgtype", StringComparison.OrdinalIgnoreCase) &&
+                        if (!responseContent.Headers.ContentType.Parameters.Any(p => p.Name.Equals("msgtype", StringComparison.OrdinalIgnoreCase) &&
                                                                                   p.Value.Equals("response", StringComparison.OrdinalIgnoreCase)))
                         {
-                            batchcontent.Headers.ContentType.Parameters.Add(new NameValueHeaderValue("msgtype", "response"));
+                            responseContent.Headers.ContentType.Parameters.Add(new NameValueHeaderValue("msgtype", "response"));
                         }
                     }
-                    using (System.IO.StreamReader s = new System.IO.StreamReader(batchcontent.ReadAsHttpResponseMessageAsync().Result.Content.ReadAsStreamAsync().Result))
+                    using (System.IO.StreamReader s = new System.IO.StreamReader(responseContent.ReadAsHttpResponseMessageAsync().Result.Content.ReadAsStreamAsync().Result))
                     using (JsonReader jsonReader = new JsonTextReader(s))
                     {
                         var group = new JsonSerializer().Deserialize<GetGroupWithMembersResult>(jsonReader);
@@ -695,8 +695,8 @@ namespace Briretro.IL
 
                     for (int i = 0; i < filterEquals.Count(); i = i + 10)
                     {
-                        string eqtoken = filterEquals.Skip(i).Take(10).Aggregate((a, b) => a + " or " + b);
-                        userUrls.Add(string.Format(AzureADUsersWithFilterURL, eqtoken));
+                        string filter = filterEquals.Skip(i).Take(10).Aggregate((a, b) => a + " or " + b);
+                        userUrls.Add(string.Format(AzureADUsersWithFilterURL, filter));
                     }
 
 
@@ -724,18 +724,18 @@ namespace Briretro.IL
 
                             var batchResults = client.SendAsync(batchRequest).Result.Content.ReadAsMultipartAsync().Result;
 
-                            foreach (var batchcontent in batchResults.Contents)
+                            foreach (var responseContent in batchResults.Contents)
                             {
-                                if (batchcontent.Headers.ContentType.MediaType.Equals("application/http", StringComparison.OrdinalIgnoreCase))
+                                if (responseContent.Headers.ContentType.MediaType.Equals("application/http", StringComparison.OrdinalIgnoreCase))
                                 {
 
-                                    if (!batchcontent.Headers.ContentType.Parameters.Any(p => p.Name.Equals("msgtype", StringComparison.OrdinalIgnoreCase) &&
+                                    if (!responseContent.Headers.ContentType.Parameters.Any(p => p.Name.Equals("msgtype", StringComparison.OrdinalIgnoreCase) &&
                                                                                               p.Value.Equals("response", StringComparison.OrdinalIgnoreCase)))
                                     {
-                                        batchcontent.Headers.ContentType.Parameters.Add(new NameValueHeaderValue("msgtype", "response"));
+                                        responseContent.Headers.ContentType.Parameters.Add(new NameValueHeaderValue("msgtype", "response"));
                                     }
                                 }
-                                using (System.IO.StreamReader s = new System.IO.StreamReader(batchcontent.ReadAsHttpResponseMessageAsync().Result.Content.ReadAsStreamAsync().Result))
+                                using (System.IO.StreamReader s = new System.IO.StreamReader(responseContent.ReadAsHttpResponseMessageAsync().Result.Content.ReadAsStreamAsync().Result))
                                 using (JsonReader jsonReader = new JsonTextReader(s))
                                 {
                                     var result = new JsonSerializer().Deserialize<GetAllUsersResult>(jsonReader);

@@ -216,15 +216,15 @@ namespace CourseManagement.BLL.Managers
                     }
                     catch
                     {
-                        string dt = date.ToString(values[1]);
-                        result = result.Replace(match.Value, dt);
+                        string formattedDate = date.ToString(values[1]);
+                        result = result.Replace(match.Value, formattedDate);
                     }
                 }
                 else
                 {
-                    string dt = date.LocalDateTime.ToString(values[1]);
+                    string formattedDate = date.LocalDateTime.ToString(values[1]);
                     result = result.Replace(match
-                        .Value, dt);
+                        .Value, formattedDate);
                 }
             }
             else
@@ -258,10 +258,10 @@ namespace CourseManagement.BLL.Managers
             }
 
 
-            Regex r = new Regex(@"\[\[([^\.|^\]]*)\.?([^\]]*)\]\]");
+            Regex variableRegex = new Regex(@"\[\[([^\.|^\]]*)\.?([^\]]*)\]\]");
 
    
-            foreach (Match match in r.Matches(template))
+            foreach (Match match in variableRegex.Matches(template))
             {
                 if (doNotParseVariables.Contains(match.Value))
                 {
@@ -274,23 +274,23 @@ namespace CourseManagement.BLL.Managers
                         string[] values = match.Groups[2].Value.Split(new string[] { "::" }, StringSplitOptions.RemoveEmptyEntries);
                         if (values.Length > 1)
                         {
-                            DateTimeOffset dt = DateTimeOffset.MinValue;
+                            DateTimeOffset date = DateTimeOffset.MinValue;
 
-                            MetadataHelper.DefaultMetadata dm;
-                            if (MetadataHelper.DefaultMetadata.TryParse(values[0].Replace(MetadataHelper.AppPrefix, ""), out dm))
+                            MetadataHelper.DefaultMetadata defaultMetadata;
+                            if (MetadataHelper.DefaultMetadata.TryParse(values[0].Replace(MetadataHelper.AppPrefix, ""), out defaultMetadata))
                             {
-                                dt = MetadataHelper.GetMetadataValue(data.SiteMetadata, dm).DateValue;
+                                date = MetadataHelper.GetMetadataValue(data.SiteMetadata, defaultMetadata).DateValue;
                             }
                             else
                             {
-                                DateTimeOffset d;
-                                if (DateTimeOffset.TryParse(GetValue(siteMetadata.FirstOrDefault(m => m.MetadataDefinition.Name.Equals(values[0]))), out d))
+                                DateTimeOffset parsedDate;
+                                if (DateTimeOffset.TryParse(GetValue(siteMetadata.FirstOrDefault(m => m.MetadataDefinition.Name.Equals(values[0]))), out parsedDate))
                                 {
-                                    dt = d;
+                                    date = parsedDate;
                                 }
                             }
 
-                            resultMail = parseDateVariables(dt, values, match, resultMail);
+                            resultMail = parseDateVariables(date, values, match, resultMail);
                         }
                         else
                         {
@@ -448,7 +448,7 @@ namespace CourseManagement.BLL.Managers
                 case "select":
                     return ((dynamic)JsonConvert.DeserializeObject(metadataDto.Value)).value;
                 default:
-                    return metadataDto.Value?.ToString() ?? defaultValue;
+                    return metadataDto.Value ?? defaultValue;
             }
         }
         #endregion

@@ -132,8 +132,8 @@ namespace Manual.Timers
                             clientContext.Load(clientContext.Web);
                             clientContext.ExecuteQuery();
 
-                            List<Dictionary<string, object>> cachedRows = new List<Dictionary<string, object>>();
-                            foreach (IDictionary<string, object> pageResult in this.SearchForMustReadPages(clientContext, 0, cachedRows, vsc.Url))
+                            List<Dictionary<string, object>> resultRows = new List<Dictionary<string, object>>();
+                            foreach (IDictionary<string, object> pageResult in this.SearchForMustReadPages(clientContext, 0, resultRows, vsc.Url))
                             {
                                 Guid pageId = new Guid((pageResult["UniqueId"] ?? Guid.Empty).ToString());
                                 if (pageResult["WebId"] != null && pageResult["ListId"] != null && pageResult["ListItemId"] != null)
