@@ -124,7 +124,7 @@ namespace Briretro.IL
             {
                 try
                 {
-                    using (System.IO.StreamReader s = new System.IO.StreamReader(GetWebClient("application/json").OpenRead(AzureADGetTenantDetailsURL)))
+                    using (System.IO.StreamReader s = new System.IO.StreamReader(GetWebClient().OpenRead(AzureADGetTenantDetailsURL)))
                     using (JsonReader jsonReader = new JsonTextReader(s))
                     {
                         return new JsonSerializer().Deserialize<TenantDetails>(jsonReader);
@@ -145,7 +145,7 @@ namespace Briretro.IL
             {
                 var cloudUsers = new List<UserDetails>();
 
-                using (System.IO.StreamReader s = new System.IO.StreamReader(GetWebClient("application/json").OpenRead(AzureADGetUsersURL)))
+                using (System.IO.StreamReader s = new System.IO.StreamReader(GetWebClient().OpenRead(AzureADGetUsersURL)))
                 using (JsonReader jsonReader = new JsonTextReader(s))
                 {
                     var usersResponse = new JsonSerializer().Deserialize<GetAllUsersResult>(jsonReader);
@@ -155,7 +155,7 @@ namespace Briretro.IL
                     while (usersResponse.odatanextLink != null)
                     {
                         string skipToken = usersResponse.odatanextLink.Substring(usersResponse.odatanextLink.IndexOf("$skiptoken=") + "$skiptoken=".Length);
-                        using (System.IO.StreamReader nextPageReader = new System.IO.StreamReader(GetWebClient("application/json").OpenRead(AzureADGetUsersURL + "&$skiptoken=" + skipToken)))
+                        using (System.IO.StreamReader nextPageReader = new System.IO.StreamReader(GetWebClient().OpenRead(AzureADGetUsersURL + "&$skiptoken=" + skipToken)))
                         using (JsonReader nextPageJsonReader = new JsonTextReader(nextPageReader))
                         {
                             usersResponse = new JsonSerializer().Deserialize<GetAllUsersResult>(nextPageJsonReader);
@@ -234,7 +234,7 @@ namespace Briretro.IL
                         return GetUserDetailsRetry(memberEmail);
                     }
 
-                    using (System.IO.StreamReader s = new System.IO.StreamReader(GetWebClient("application/json").OpenRead(string.Format(AzureADUserURL, PathSegment(memberEmail)))))
+                    using (System.IO.StreamReader s = new System.IO.StreamReader(GetWebClient().OpenRead(string.Format(AzureADUserURL, PathSegment(memberEmail)))))
                     using (JsonReader jsonReader = new JsonTextReader(s))
                     {
                         return new JsonSerializer().Deserialize<UserDetails>(jsonReader);
@@ -269,10 +269,10 @@ namespace Briretro.IL
 
         private UserDetails GetUserDetails(string filterEmail)
         {
-            using (System.IO.StreamReader s = new System.IO.StreamReader(GetWebClient("application/json").OpenRead(string.Format(AzureADSearchForExternalUsersUrl, FilterLiteral(filterEmail)))))
+            using (System.IO.StreamReader s = new System.IO.StreamReader(GetWebClient().OpenRead(string.Format(AzureADSearchForExternalUsersUrl, FilterLiteral(filterEmail)))))
             using (JsonReader jsonReader = new JsonTextReader(s))
             {
-                return new JsonSerializer().Deserialize<GetAllUsersResult>(jsonReader).value.ToList().FirstOrDefault();
+                return new JsonSerializer().Deserialize<GetAllUsersResult>(jsonReader).value.FirstOrDefault();
             }
         }
 
@@ -352,7 +352,7 @@ namespace Briretro.IL
                         var userDetails = GetUserDetailsRetry(email);
                         email = userDetails?.GetId.ToString();
                     }
-                    return JsonConvert.DeserializeObject<GetGroupIDsResult>(GetWebClient("application/json").UploadString(String.Format(AzureADGetMemberGroupsURL, PathSegment(email)), "{\"securityEnabledOnly\":false}")).value;
+                    return JsonConvert.DeserializeObject<GetGroupIDsResult>(GetWebClient().UploadString(String.Format(AzureADGetMemberGroupsURL, PathSegment(email)), "{\"securityEnabledOnly\":false}")).value;
                 }
                 catch (WebException e)
                 {
@@ -370,7 +370,7 @@ namespace Briretro.IL
         {
             return ExecuteWithCachedAuthentication(() =>
             {
-                using (System.IO.StreamReader s = new System.IO.StreamReader(GetWebClient("application/json").OpenRead(AzureADGroupsUrl)))
+                using (System.IO.StreamReader s = new System.IO.StreamReader(GetWebClient().OpenRead(AzureADGroupsUrl)))
                 using (JsonReader jsonReader = new JsonTextReader(s))
                 {
                     return new JsonSerializer().Deserialize<GetGroupsResult>(jsonReader).value;
@@ -383,11 +383,9 @@ namespace Briretro.IL
             return ExecuteWithCachedAuthentication(() =>
             {
                 List<string> results = new List<string>();
-                List<Guid> ids = new List<Guid>();
-                ids.AddRange(GetUsersGroupIDs(email) ?? new Guid[0]);
-                foreach (Guid id in ids)
+                foreach (Guid id in GetUsersGroupIDs(email) ?? new Guid[0])
                 {
-                    using (System.IO.StreamReader s = new System.IO.StreamReader(GetWebClient("application/json").OpenRead(String.Format(AzureADGetGroupInfoURL, id.ToString()))))
+                    using (System.IO.StreamReader s = new System.IO.StreamReader(GetWebClient().OpenRead(String.Format(AzureADGetGroupInfoURL, id))))
                     using (JsonReader jsonReader = new JsonTextReader(s))
                     {
                         Group currGroup = new JsonSerializer().Deserialize<Group>(jsonReader);
@@ -412,7 +410,7 @@ namespace Briretro.IL
                     url = string.Format(AzureADSearchForUsersWithDomainUrl, FilterLiteral(searchTerm));
                 }
 
-                using (System.IO.StreamReader s = new System.IO.StreamReader(GetWebClient("application/json").OpenRead(url)))
+                using (System.IO.StreamReader s = new System.IO.StreamReader(GetWebClient().OpenRead(url)))
                 using (JsonReader jsonReader = new JsonTextReader(s))
                 {
                     IEnumerable<UserDetails> users = new JsonSerializer().Deserialize<GetAllUsersResult>(jsonReader).value;
@@ -450,7 +448,7 @@ namespace Briretro.IL
                      );
                 }
 
-                using (System.IO.StreamReader s = new System.IO.StreamReader(GetWebClient("application/json").OpenRead(url)))
+                using (System.IO.StreamReader s = new System.IO.StreamReader(GetWebClient().OpenRead(url)))
                 using (JsonReader jsonReader = new JsonTextReader(s))
                 {
                     return new JsonSerializer().Deserialize<GetGroupsResult>(jsonReader).value;

@@ -39,7 +39,7 @@ namespace BusinessApp.BLL.Managers
             
             foreach (var site in sites)
             {
-                using (var ctx = _sharepointContextFactory.GetAppOnlyClientContext(site.Url)) { };
+                using (var ctx = _sharepointContextFactory.GetAppOnlyClientContext(site.Url)) { }
             }
 
             return retVal;

@@ -223,8 +223,7 @@ namespace CourseManagement.BLL.Managers
                 else
                 {
                     string formattedDate = date.LocalDateTime.ToString(values[1]);
-                    result = result.Replace(match
-                        .Value, formattedDate);
+                    result = result.Replace(match.Value, formattedDate);
                 }
             }
             else
