@@ -13,7 +13,7 @@ using Briretro.BLL.Attributes;
 namespace CorporateNews.BLL.Controllers
 {
     [System.Web.Http.RoutePrefix("api/meldevia/powerpanel/v1/teams")]
-    [APIVersion("Powerpanel", "1.0.0.0", false, "", null)]
+    [APIVersion("Powerpanel", "1.0.0.0")]
     public class TeamsController : System.Web.Http.ApiController
     {
         [System.Web.Http.Route("apps/download")]

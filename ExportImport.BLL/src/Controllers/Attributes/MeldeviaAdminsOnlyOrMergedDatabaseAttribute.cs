@@ -8,7 +8,7 @@ namespace ExportImport.BLL.Controllers.Attributes
 {
     public class MeldeviaAdminsOnlyOrMergedDatabaseAttribute : MeldeviaRoleMembersOnlyAttribute
     {
-        public MeldeviaAdminsOnlyOrMergedDatabaseAttribute(MeldeviaRole role) : base(new[] { role }) { }
+        public MeldeviaAdminsOnlyOrMergedDatabaseAttribute(MeldeviaRole role) : base(role) { }
 
         protected override bool IsAuthorized(HttpActionContext actionContext)
         {

@@ -19,7 +19,7 @@ namespace ExportImport.BLL.Controllers.V1
     /// </summary>
     [MeldeviaAdminsOnlyOrMergedDatabase(Briretro.BLL.Objects.MeldeviaRole.Administrator)]
     [RoutePrefix("api/meldevia/exportimport/{version}/mappings")]
-    [APIVersion("ExportImport", "1.0.0.0", false, "", null)]
+    [APIVersion("ExportImport", "1.0.0.0")]
     public class MappingsV1Controller : ApiController
     {
         private readonly MappingsManager _mappingsManager;
