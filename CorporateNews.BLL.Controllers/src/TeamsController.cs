@@ -50,7 +50,7 @@ namespace CorporateNews.BLL.Controllers
 
         private static string GetPathToTeamsAppFiles()
         {
-            string path = string.Empty;
+            string path;
             if (HostingEnvironment.IsHosted)
             {
                 path = HostingEnvironment.MapPath("~/Modules/Powerpanel/Teams/ZipContent");
@@ -68,8 +68,7 @@ namespace CorporateNews.BLL.Controllers
             MemoryStream zipFile = new MemoryStream();
             using (var archive = new ZipArchive(zipFile, ZipArchiveMode.Create, true))
             {
-                var filePaths = Directory.EnumerateFiles(path);
-                foreach (string filePath in filePaths)
+                foreach (string filePath in Directory.EnumerateFiles(path))
                 {
                     var fileName = Path.GetFileName(filePath);
                     var zipArchiveEntry = archive.CreateEntry(fileName);

@@ -388,9 +388,7 @@ namespace Briretro.IL
                     using (System.IO.StreamReader s = new System.IO.StreamReader(GetWebClient().OpenRead(String.Format(AzureADGetGroupInfoURL, id))))
                     using (JsonReader jsonReader = new JsonTextReader(s))
                     {
-                        Group currGroup = new JsonSerializer().Deserialize<Group>(jsonReader);
-
-                        results.Add(currGroup.displayName);
+                        results.Add(new JsonSerializer().Deserialize<Group>(jsonReader).displayName);
                     }
                 }
                 return results;
@@ -546,8 +544,7 @@ namespace Briretro.IL
                     using (System.IO.StreamReader s = new System.IO.StreamReader(responseContent.ReadAsHttpResponseMessageAsync().Result.Content.ReadAsStreamAsync().Result))
                     using (JsonReader jsonReader = new JsonTextReader(s))
                     {
-                        var group = new JsonSerializer().Deserialize<GetGroupWithMembersResult>(jsonReader);
-                        results.Add(group);
+                        results.Add(new JsonSerializer().Deserialize<GetGroupWithMembersResult>(jsonReader));
                     }
                 }
 
@@ -736,8 +733,7 @@ namespace Briretro.IL
                                 using (System.IO.StreamReader s = new System.IO.StreamReader(responseContent.ReadAsHttpResponseMessageAsync().Result.Content.ReadAsStreamAsync().Result))
                                 using (JsonReader jsonReader = new JsonTextReader(s))
                                 {
-                                    var result = new JsonSerializer().Deserialize<GetAllUsersResult>(jsonReader);
-                                    users.AddRange(result.value);
+                                    users.AddRange(new JsonSerializer().Deserialize<GetAllUsersResult>(jsonReader).value);
                                 }
                             }
                         }

@@ -53,8 +53,7 @@ namespace BusinessApp.BLL.Managers
 
         private BA_Principal GetCurrentPrincipal()
         {
-            var userId = GetCurrentPrincipalId();
-            return GetOrAddPrincipal(userId);
+            return GetOrAddPrincipal(GetCurrentPrincipalId());
         }
 
         private int GetCurrentPrincipalId()

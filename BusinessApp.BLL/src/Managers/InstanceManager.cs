@@ -34,15 +34,14 @@ namespace BusinessApp.BLL.Managers
 
         public string ReSyncInstanceRoleAssignments(int instanceId, bool commit)
         {
-            var retVal = "";
             var sites = Ioc.Resolve<ISiteManager>().GetWhereUserHasAccess(instanceId, SiteStatus.Approved);
             
             foreach (var site in sites)
             {
-                using (var ctx = _sharepointContextFactory.GetAppOnlyClientContext(site.Url)) { }
+                using (_sharepointContextFactory.GetAppOnlyClientContext(site.Url)) { }
             }
 
-            return retVal;
+            return "";
         }
 
         public void UpdateMedataDefnitions(int instanceId, IEnumerable<MetadataDefinitionDto> metadataDefs, bool pushToExistingTypes)

@@ -137,36 +137,36 @@ namespace CourseManagement.BLL.Managers
 
             if (string.IsNullOrWhiteSpace(customTemplatePath))
             {
-                Courses_InstanceConfiguration c = _businessAppUnitOfWork.GetRepository<Courses_InstanceConfiguration>().GetByKey(instanceId);
+                Courses_InstanceConfiguration configuration = _businessAppUnitOfWork.GetRepository<Courses_InstanceConfiguration>().GetByKey(instanceId);
 
                 switch (emailTemplate)
                 {
-                    case "Signup": templatePath = c.SignupTemplate;
+                    case "Signup": templatePath = configuration.SignupTemplate;
                         break;
-                    case "Deregister": templatePath = c.DeregisterTemplate;
+                    case "Deregister": templatePath = configuration.DeregisterTemplate;
                         break;
-                    case "MessageToTeacher": templatePath = c.MessageToTeacherTemplate;
+                    case "MessageToTeacher": templatePath = configuration.MessageToTeacherTemplate;
                         break;
                     case "CourseCanceled":
-                    case "Canceled": templatePath = c.CourseCanceledTemplate;
+                    case "Canceled": templatePath = configuration.CourseCanceledTemplate;
                         break;
-                    case "Share": templatePath = c.ShareTemplate;
+                    case "Share": templatePath = configuration.ShareTemplate;
                         break;
-                    case "RegisterColleague": templatePath = c.RegisterColleagureTemplate;
+                    case "RegisterColleague": templatePath = configuration.RegisterColleagureTemplate;
                         break;
-                    case "AddedToWaitingList": templatePath = c.AddedToWaitinglistTemplate;
+                    case "AddedToWaitingList": templatePath = configuration.AddedToWaitinglistTemplate;
                         break;
-                    case "NoLongerOnWaitingList": templatePath = c.NoLongerOnWaitinglistTemplate;
+                    case "NoLongerOnWaitingList": templatePath = configuration.NoLongerOnWaitinglistTemplate;
                         break;
-                    case "MetadataChanged": templatePath = c.MetadataChangedTemplate;
+                    case "MetadataChanged": templatePath = configuration.MetadataChangedTemplate;
                         break;
-                    case "PrintParticipants": templatePath = c.PrintParticipantsTemplate;
+                    case "PrintParticipants": templatePath = configuration.PrintParticipantsTemplate;
                         break;
-                    case "CalendarInvite": templatePath = c.CalendarInviteTemplate;
+                    case "CalendarInvite": templatePath = configuration.CalendarInviteTemplate;
                         break;
-                    case "CalendarCancel": templatePath = c.CalendarCancelTemplate;
+                    case "CalendarCancel": templatePath = configuration.CalendarCancelTemplate;
                         break;
-                    case "movedFromWaitingList": templatePath = c.UserMovedFromWaitingListTemplate;
+                    case "movedFromWaitingList": templatePath = configuration.UserMovedFromWaitingListTemplate;
                         break;
                     default: throw new Exception("Unknown template specified: " + emailTemplate);
                 }
@@ -183,14 +183,14 @@ namespace CourseManagement.BLL.Managers
                 }
             }
 
-            HtmlTemplate ht = _htmlTemplateManager.GetTemplates(true, "CourseManagement/Templates/EmailTemplates/", true, true).FirstOrDefault(x => x.Name.ToLowerInvariant() == Path.GetFileName(templatePath).ToLowerInvariant());
+            HtmlTemplate htmlTemplate = _htmlTemplateManager.GetTemplates(true, "CourseManagement/Templates/EmailTemplates/", true, true).FirstOrDefault(x => x.Name.ToLowerInvariant() == Path.GetFileName(templatePath).ToLowerInvariant());
 
-            if (ht == null)
+            if (htmlTemplate == null)
             {
                 throw new Exception("Unknown template specified. emailTemplate:" + emailTemplate + " templatePath:" + templatePath);
             }
 
-            return XDocument.Parse(ht.Content);
+            return XDocument.Parse(htmlTemplate.Content);
         }
 
         private string parseDateVariables(DateTimeOffset date, string[] values, Match match, string template)
@@ -209,21 +209,18 @@ namespace CourseManagement.BLL.Managers
                         else
                         {
                             TimeZoneInfo timeZone = TimeZoneInfo.FindSystemTimeZoneById(values[2]);
-                            string zonedDate = TimeZoneInfo.ConvertTimeFromUtc(date.UtcDateTime, timeZone).ToString(values[1]);
-                            result = result.Replace(match.Value, zonedDate);
+                            result = result.Replace(match.Value, TimeZoneInfo.ConvertTimeFromUtc(date.UtcDateTime, timeZone).ToString(values[1]));
                         }
 
                     }
                     catch
                     {
-                        string formattedDate = date.ToString(values[1]);
-                        result = result.Replace(match.Value, formattedDate);
+                        result = result.Replace(match.Value, date.ToString(values[1]));
                     }
                 }
                 else
                 {
-                    string formattedDate = date.LocalDateTime.ToString(values[1]);
-                    result = result.Replace(match.Value, formattedDate);
+                    result = result.Replace(match.Value, date.LocalDateTime.ToString(values[1]));
                 }
             }
             else
@@ -249,7 +246,6 @@ namespace CourseManagement.BLL.Managers
             string email = String.Empty;
 
             string resultMail = template;
-            string url = String.Empty;
 
             if (null == doNotParseVariables)
             {
@@ -329,8 +325,7 @@ namespace CourseManagement.BLL.Managers
                                 break;
 
                             case "Email":
-                                string mail = string.IsNullOrEmpty(principal.Email) ? string.Empty : principal.Email;
-                                resultMail = resultMail.Replace(match.Value, mail);
+                                resultMail = resultMail.Replace(match.Value, string.IsNullOrEmpty(principal.Email) ? string.Empty : principal.Email);
                                 break;
                         }
                         break;
@@ -388,12 +383,10 @@ namespace CourseManagement.BLL.Managers
                         switch (match.Groups[2].Value)
                         {
                             case "CancelUrl":
-                                url = string.Format("{0}&action=cancelcalinvite", detailUrl);
-                                resultMail = resultMail.Replace(match.Value, url);
+                                resultMail = resultMail.Replace(match.Value, string.Format("{0}&action=cancelcalinvite", detailUrl));
                                 break;
                             case "SignupUrl":
-                                url = string.Format("{0}&action=calinvite", detailUrl);
-                                resultMail = resultMail.Replace(match.Value, url);
+                                resultMail = resultMail.Replace(match.Value, string.Format("{0}&action=calinvite", detailUrl));
                                 break;
                         }
                         break;
@@ -405,8 +398,7 @@ namespace CourseManagement.BLL.Managers
                                 break;
 
                             case "Email":
-                                string mail = string.IsNullOrEmpty(data.CurrentPrincipal.Email) ? string.Empty : data.CurrentPrincipal.Email;
-                                resultMail = resultMail.Replace(match.Value, mail);
+                                resultMail = resultMail.Replace(match.Value, string.IsNullOrEmpty(data.CurrentPrincipal.Email) ? string.Empty : data.CurrentPrincipal.Email);
                                 break;
                         }
                         break;

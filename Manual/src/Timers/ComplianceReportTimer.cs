@@ -736,8 +736,7 @@ namespace Manual.Timers
 
                 //Header  
                 StringBuilder csvData = new StringBuilder();
-                var head = string.Join(delimiter, this.Columns);
-                csvData.AppendLine(head);  //Append Header in File  
+                csvData.AppendLine(string.Join(delimiter, this.Columns));  //Append Header in File  
 
                 //append page rows  
                 foreach (var p in pages)
@@ -751,8 +750,7 @@ namespace Manual.Timers
                     data.Add(GetValidCSVFieldValue(p.UserId));
                     data.Add(GetValidCSVFieldValue(p.BasedOnGroupName));
 
-                    var detail = string.Join(delimiter, data);
-                    csvData.AppendLine(detail);
+                    csvData.AppendLine(string.Join(delimiter, data));
                 }
                 //Write the file  
                 System.IO.File.WriteAllText(fileName, csvData.ToString());
