@@ -620,9 +620,9 @@ namespace Briretro.IL
         {
             var members = new List<UserDetails>();
 
-            HttpRequestMessage batchRequest = new HttpRequestMessage(HttpMethod.Get, baseUrl + membersUrl + "&api-version=1.6");
+            HttpRequestMessage membersRequest = new HttpRequestMessage(HttpMethod.Get, baseUrl + membersUrl + "&api-version=1.6");
 
-            using (System.IO.StreamReader s = new System.IO.StreamReader(client.SendAsync(batchRequest).Result.Content.ReadAsStreamAsync().Result))
+            using (System.IO.StreamReader s = new System.IO.StreamReader(client.SendAsync(membersRequest).Result.Content.ReadAsStreamAsync().Result))
             using (JsonReader jsonReader = new JsonTextReader(s))
             {
                 var groupMembers = new JsonSerializer().Deserialize<GetGroupMembersResult>(jsonReader);

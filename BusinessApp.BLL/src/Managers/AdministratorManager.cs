@@ -29,24 +29,24 @@ namespace BusinessApp.BLL.Managers
 
         public IEnumerable<AdministratorDto> GetAllByPrincipalIds(List<int> principalIds, string url)
         {
-            var retVal = new List<AdministratorDto>();
+            var administrators = new List<AdministratorDto>();
             
             foreach (var principalId in principalIds)
             {
                 var principal = _principalManager.GetPrincipalById(principalId);
-                if(principal != null) retVal.Add(new AdministratorDto {Id = principal.PrincipalID, DisplayName = principal.DisplayName, LoginName = principal.LoginName, GroupId = principal.GroupId, Type = principal.GroupId != null ? "group" : "user"});
+                if(principal != null) administrators.Add(new AdministratorDto {Id = principal.PrincipalID, DisplayName = principal.DisplayName, LoginName = principal.LoginName, GroupId = principal.GroupId, Type = principal.GroupId != null ? "group" : "user"});
             }
 
-            var users = retVal.Where(x => x.Type == "user").Select(x => x.LoginName);
+            var users = administrators.Where(x => x.Type == "user").Select(x => x.LoginName);
 
             try
             {
                 foreach (var user in _searchManager.GetUsers(users.ToArray(), url))
                 {
-                    var retValAdmin = retVal.FirstOrDefault(x => user.AccountName.EndsWith("|" + x.LoginName));
-                    if (retValAdmin != null)
+                    var administrator = administrators.FirstOrDefault(x => user.AccountName.EndsWith("|" + x.LoginName));
+                    if (administrator != null)
                     {
-                        retValAdmin.Email = user.Email;
+                        administrator.Email = user.Email;
                     }
                 }
             }
@@ -56,7 +56,7 @@ namespace BusinessApp.BLL.Managers
                 _logger.Error("Search threw exception: " + e.Message, e.StackTrace);
             }
 
-            return retVal;
+            return administrators;
         }
 
         public AdministratorDto AddAdministrator(int instanceId, string loginName)

@@ -119,12 +119,12 @@ namespace BusinessApp.BLL.Managers
             if (metadataDefinitions.Any())
             {
                 // get counts of usages
-                var definitions = _unitOfWork.SqlQuery(
+                var usageCounts = _unitOfWork.SqlQuery(
                     "select MetadataDefinition_Id, count(*) as count from BA_Metadata where MetadataDefinition_Id in (" +
                     metadataDefinitions.Select(def => def.Id.ToString()).Aggregate((a, b) => a + ", " + b) +
                     ") GROUP by MetadataDefinition_Id", CommandType.Text);
 
-                foreach (var dr in definitions[0])
+                foreach (var dr in usageCounts[0])
                 {
                     metadataDefinitionDtos.First(r => r.Id == (int)dr["MetadataDefinition_Id"]).NumberOfUsages = Convert.ToInt32(dr["count"]);
                 }
@@ -164,18 +164,18 @@ namespace BusinessApp.BLL.Managers
 
             foreach (var id in principalIds)
             {
-                var admin = _unitOfWork.GetRepository<Model.BA_Principal>().GetByKey(id);
-                if (admin == null)
+                var siteCreator = _unitOfWork.GetRepository<Model.BA_Principal>().GetByKey(id);
+                if (siteCreator == null)
                 {
-                    admin = new Model.BA_Principal
+                    siteCreator = new Model.BA_Principal
                     {
                         PrincipalId = id
                     };
 
-                    _unitOfWork.GetRepository<Model.BA_Principal>().Add(admin);
+                    _unitOfWork.GetRepository<Model.BA_Principal>().Add(siteCreator);
                 }
 
-                instance.SiteCreators.Add(admin);
+                instance.SiteCreators.Add(siteCreator);
             }
 
             _unitOfWork.SaveChanges();

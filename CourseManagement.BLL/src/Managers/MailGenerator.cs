@@ -101,12 +101,12 @@ namespace CourseManagement.BLL.Managers
         }
         public GeneratedEmail GetGeneratedEmail(string template, CourseData data, string message = "")
         {
-            XDocument tmpl = getTemplate(template, data.Instance.Id, data.CustomEmailTemplatePath, data.CustomCalendarTemplatePath);
+            XDocument templateDocument = getTemplate(template, data.Instance.Id, data.CustomEmailTemplatePath, data.CustomCalendarTemplatePath);
 
             return new GeneratedEmail()
             {
-                Subject = ParseVariables(tmpl.XPathSelectElement("/EmailTemplate/Subject").Value, data, null, message).Replace("\r", "").Replace("\n", "").Trim(),
-                Body = ParseVariables(tmpl.XPathSelectElement("/EmailTemplate/Body").Value, data, null, message)
+                Subject = ParseVariables(templateDocument.XPathSelectElement("/EmailTemplate/Subject").Value, data, null, message).Replace("\r", "").Replace("\n", "").Trim(),
+                Body = ParseVariables(templateDocument.XPathSelectElement("/EmailTemplate/Body").Value, data, null, message)
             };
         }
         public GeneratedEmail GetGeneratedEmailForEdit(EmailTemplate template, CourseData data, string message = "")
@@ -115,15 +115,15 @@ namespace CourseManagement.BLL.Managers
         }
         public GeneratedEmail GetGeneratedEmailForEdit(string template, CourseData data, string message = "")
         {
-            XDocument tmpl = getTemplate(template, data.Instance.Id, data.CustomEmailTemplatePath, data.CustomCalendarTemplatePath);
+            XDocument templateDocument = getTemplate(template, data.Instance.Id, data.CustomEmailTemplatePath, data.CustomCalendarTemplatePath);
 
-            XElement editVars = tmpl.XPathSelectElement("/EmailTemplate/EditVariables");
+            XElement editVars = templateDocument.XPathSelectElement("/EmailTemplate/EditVariables");
             List<string> editVariables = editVars != null ? editVars.Value.Split(new string[] { "," }, StringSplitOptions.RemoveEmptyEntries).ToList() : null;
 
             return new GeneratedEmail()
             {
-                Subject = ParseVariables(tmpl.XPathSelectElement("/EmailTemplate/Subject").Value, data, editVariables, message).Replace("\r", "").Replace("\n", "").Trim(),
-                Body = ParseVariables(tmpl.XPathSelectElement("/EmailTemplate/Body").Value, data, editVariables, message)
+                Subject = ParseVariables(templateDocument.XPathSelectElement("/EmailTemplate/Subject").Value, data, editVariables, message).Replace("\r", "").Replace("\n", "").Trim(),
+                Body = ParseVariables(templateDocument.XPathSelectElement("/EmailTemplate/Body").Value, data, editVariables, message)
             };
         }
 
@@ -304,12 +304,12 @@ namespace CourseManagement.BLL.Managers
                                     resultMail = resultMail.Replace(match.Value, data.SiteUrl);
                                     break;
                                 case "Location":
-                                    string val = data.Location;
+                                    string location = data.Location;
                                     if (!String.IsNullOrEmpty(data.Address))
                                     {
-                                        val = data.Address;
+                                        location = data.Address;
                                     }
-                                    resultMail = resultMail.Replace(match.Value, val);
+                                    resultMail = resultMail.Replace(match.Value, location);
                                     break;
                                 default:
                                     resultMail = resultMail.Replace(match.Value, GetValue(siteMetadata.FirstOrDefault(m => m.MetadataDefinition.Name.Equals(match.Groups[2].Value))));
@@ -405,21 +405,21 @@ namespace CourseManagement.BLL.Managers
                     case "DateTime":
 
                         string[] functionAndFormat = match.Groups[2].Value.Split(new string[] { "::" }, StringSplitOptions.RemoveEmptyEntries);
-                        string dtFormat = "s";
+                        string dateTimeFormat = "s";
                         string function = match.Groups[2].Value;
                         if (functionAndFormat.Length > 1)
                         {
                             function = functionAndFormat[0];
-                            dtFormat = functionAndFormat[1];
+                            dateTimeFormat = functionAndFormat[1];
                         }
 
                         switch (function)
                         {
                             case "UtcNow":
-                                resultMail = resultMail.Replace(match.Value, System.DateTime.UtcNow.ToString(dtFormat));
+                                resultMail = resultMail.Replace(match.Value, System.DateTime.UtcNow.ToString(dateTimeFormat));
                                 break;
                             case "Now":
-                                resultMail = resultMail.Replace(match.Value, System.DateTime.Now.ToString(dtFormat));
+                                resultMail = resultMail.Replace(match.Value, System.DateTime.Now.ToString(dateTimeFormat));
                                 break;
                         }
 

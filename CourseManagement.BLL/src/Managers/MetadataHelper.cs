@@ -116,10 +116,10 @@ namespace CourseManagement.BLL.Managers
         {
             MetadataDto result = null;
 
-            string intName = GetInternalName(metadata);
+            string internalName = GetInternalName(metadata);
             foreach (var m in siteMetadata)
             {
-                if (m.MetadataDefinition.Name.Equals(intName, StringComparison.InvariantCultureIgnoreCase))
+                if (m.MetadataDefinition.Name.Equals(internalName, StringComparison.InvariantCultureIgnoreCase))
                 {
                     result = m;
                     break;

@@ -35,11 +35,11 @@ namespace CourseManagement.BLL.Managers
 
         public static bool IsInSiteRole(int principalId, IEnumerable<SiteRoleDto> siteRoles, DefaultRole role)
         {
-            string intName = GetInternalRoleName(role);
+            string internalName = GetInternalRoleName(role);
 
-            SiteRoleDto sr = siteRoles.FirstOrDefault(r => r.InternalName.Equals(intName, StringComparison.InvariantCultureIgnoreCase));
+            SiteRoleDto siteRole = siteRoles.FirstOrDefault(r => r.InternalName.Equals(internalName, StringComparison.InvariantCultureIgnoreCase));
 
-            return IsInSiteRole(principalId, sr);
+            return IsInSiteRole(principalId, siteRole);
         }
 
         public static bool IsInSiteRole(int principalId, SiteRoleDto siteRole)
@@ -61,13 +61,13 @@ namespace CourseManagement.BLL.Managers
 
         public static IEnumerable<SiteRolePrincipalDto> GetSiteRolePrincipals(IEnumerable<SiteRoleDto> siteRoles, DefaultRole role)
         {
-            string intName = GetInternalRoleName(role);
+            string internalName = GetInternalRoleName(role);
 
-            SiteRoleDto sr = siteRoles.FirstOrDefault(r => r.InternalName.Equals(intName, StringComparison.InvariantCultureIgnoreCase));
+            SiteRoleDto siteRole = siteRoles.FirstOrDefault(r => r.InternalName.Equals(internalName, StringComparison.InvariantCultureIgnoreCase));
 
-            if (sr != null)
+            if (siteRole != null)
             {
-                return sr.Principals;
+                return siteRole.Principals;
             }
 
             return null;

@@ -123,17 +123,17 @@ namespace Manual.Timers
                 IEnumerable<Version_Sitecollections> versionSitecollections = this._appLifeCycleManager.GetAllSitecollections();
                 List<Briretro.DAL.EF.DAL.Manual> manualDatabaseList = this._manualManager.GetReadPages();
 
-                foreach (Version_Sitecollections vsc in versionSitecollections)
+                foreach (Version_Sitecollections sitecollection in versionSitecollections)
                 {
                     try
                     {
-                        using (ClientContext clientContext = GetContext(vsc.Url))
+                        using (ClientContext clientContext = GetContext(sitecollection.Url))
                         {
                             clientContext.Load(clientContext.Web);
                             clientContext.ExecuteQuery();
 
                             List<Dictionary<string, object>> resultRows = new List<Dictionary<string, object>>();
-                            foreach (IDictionary<string, object> pageResult in this.SearchForMustReadPages(clientContext, 0, resultRows, vsc.Url))
+                            foreach (IDictionary<string, object> pageResult in this.SearchForMustReadPages(clientContext, 0, resultRows, sitecollection.Url))
                             {
                                 Guid pageId = new Guid((pageResult["UniqueId"] ?? Guid.Empty).ToString());
                                 if (pageResult["WebId"] != null && pageResult["ListId"] != null && pageResult["ListItemId"] != null)
@@ -141,7 +141,7 @@ namespace Manual.Timers
                                     Guid webId = new Guid($"{pageResult["WebId"]}");
                                     Guid listId = new Guid($"{pageResult["ListId"]}");
                                     int pageItemId = Convert.ToInt32($"{pageResult["ListItemId"]}");
-                                    List<MeldeviaUser> pageUsers = this.GetPageMustReadPropertyValue(clientContext, vsc.Url, webId, listId, pageItemId);
+                                    List<MeldeviaUser> pageUsers = this.GetPageMustReadPropertyValue(clientContext, sitecollection.Url, webId, listId, pageItemId);
 
                                     string pageName = pageResult["Title"]?.ToString();
                                     string pagePath = pageResult["Path"]?.ToString();
@@ -187,11 +187,11 @@ namespace Manual.Timers
                     {
                         if (e.GetType().Name == "RequestFailedException")
                         {
-                            this._logger.Error("Site collection '" + vsc.Url + "' is down or deleted or not existed.", e);
+                            this._logger.Error("Site collection '" + sitecollection.Url + "' is down or deleted or not existed.", e);
                         }
                         else
                         {
-                            this._logger.Error("Site collection '" + vsc.Url + "' has error: " + e.Message, e);
+                            this._logger.Error("Site collection '" + sitecollection.Url + "' has error: " + e.Message, e);
                         }
                     }
                 }

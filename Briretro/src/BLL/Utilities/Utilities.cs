@@ -70,8 +70,8 @@ namespace Briretro.BLL.Utilities
                         issuer = ""
                     };
 
-                    var item = JsonConvert.DeserializeAnonymousType(jsonData, example);
-                    tenantId = item.issuer.Substring(item.issuer.TrimEnd("/".ToCharArray()).LastIndexOf("/")).Trim("/".ToCharArray());
+                    var openIdConfiguration = JsonConvert.DeserializeAnonymousType(jsonData, example);
+                    tenantId = openIdConfiguration.issuer.Substring(openIdConfiguration.issuer.TrimEnd("/".ToCharArray()).LastIndexOf("/")).Trim("/".ToCharArray());
                     _tenantCache[azureTenantname] = tenantId;
 
                 }
@@ -89,10 +89,10 @@ namespace Briretro.BLL.Utilities
 
             if (featureToggleManager.IsActive("UseInternalUsersDomainWhitelist"))
             {
-                var list = appSettingsManager.GetAppSetting("InternalUsersDomainWhitelist")?.Split(";".ToCharArray(), StringSplitOptions.RemoveEmptyEntries) ?? new string[0];
-                foreach (var item in list)
+                var whitelistedDomains = appSettingsManager.GetAppSetting("InternalUsersDomainWhitelist")?.Split(";".ToCharArray(), StringSplitOptions.RemoveEmptyEntries) ?? new string[0];
+                foreach (var domain in whitelistedDomains)
                 {
-                    if (email.ToLower().EndsWith("@" + item.ToLower()))
+                    if (email.ToLower().EndsWith("@" + domain.ToLower()))
                         return false;
                 }
                 return true;
@@ -175,9 +175,7 @@ namespace Briretro.BLL.Utilities
 
             foreach (var item in contentTypeList)
             {
-                var ctype = item.Substring(0, item.IndexOf(";#"));
-
-                result.Add(ctype);
+                result.Add(item.Substring(0, item.IndexOf(";#")));
             }
 
             return result;
