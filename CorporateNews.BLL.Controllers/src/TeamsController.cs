@@ -70,8 +70,7 @@ namespace CorporateNews.BLL.Controllers
             {
                 foreach (string filePath in Directory.EnumerateFiles(path))
                 {
-                    var fileName = Path.GetFileName(filePath);
-                    var zipArchiveEntry = archive.CreateEntry(fileName);
+                    var zipArchiveEntry = archive.CreateEntry(Path.GetFileName(filePath));
                     using (var zipStream = zipArchiveEntry.Open())
                     {
                         byte[] content = File.ReadAllBytes(filePath);

@@ -66,16 +66,16 @@ namespace BusinessApp.BLL.Managers
         private BA_Principal GetOrAddPrincipal(int principalId)
         {
             var repository = unitOfWork.GetRepository<BA_Principal>();
-            var user = repository.GetByKey(principalId);
+            var principal = repository.GetByKey(principalId);
 
-            if (user == null)
+            if (principal == null)
             {
-                user = new BA_Principal { PrincipalId = principalId };
-                repository.Add(user);
+                principal = new BA_Principal { PrincipalId = principalId };
+                repository.Add(principal);
                 unitOfWork.SaveChanges();
             }
 
-            return user;
+            return principal;
         }
     }
 }

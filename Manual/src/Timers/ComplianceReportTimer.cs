@@ -240,8 +240,7 @@ namespace Manual.Timers
 
                     foreach (var adGroupUser in adGroupUsers.SelectMany(g => g.Users))
                     {
-                        var groupUserFound = groupUsers.FirstOrDefault(u => u.AccountName == adGroupUser.PrincipalName);
-                        if (groupUserFound == null)
+                        if (groupUsers.FirstOrDefault(u => u.AccountName == adGroupUser.PrincipalName) == null)
                         {
                             groupUsers.Add(new MeldeviaUser
                             {
@@ -445,8 +444,7 @@ namespace Manual.Timers
                         {
                             string[] accountSegmentString = accountName.Split(new char[] { '|' });
                             string email = accountSegmentString[accountSegmentString.Length - 1]?.Trim();
-                            var user = allUsers.FirstOrDefault(u => u.Email == email);
-                            if (user == null)
+                            if (allUsers.FirstOrDefault(u => u.Email == email) == null)
                             {
                                 allUsers.Add(new MeldeviaUser() { Name = department, AccountName = accountName, Email = email, Department = "" });
                             }
@@ -510,8 +508,7 @@ namespace Manual.Timers
 
                             foreach (var groupUser in rootGroup.Users)
                             {
-                                var groupUserFound = allUsers.FirstOrDefault(u => u.AccountName == groupUser.LoginName);
-                                if (groupUserFound == null)
+                                if (allUsers.FirstOrDefault(u => u.AccountName == groupUser.LoginName) == null)
                                 {
                                     allUsers.Add(
                                         new MeldeviaUser()
@@ -548,8 +545,7 @@ namespace Manual.Timers
 
                     foreach (var siteUser in sitecollectionContext.Web.SiteUsers)
                     {
-                        var siteUserFound = allSitecollectionUsers.FirstOrDefault(u => u.AccountName == siteUser.LoginName);
-                        if (siteUserFound == null)
+                        if (allSitecollectionUsers.FirstOrDefault(u => u.AccountName == siteUser.LoginName) == null)
                         {
                             allSitecollectionUsers.Add(
                                 new MeldeviaUser

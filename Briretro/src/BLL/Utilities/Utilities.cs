@@ -65,12 +65,7 @@ namespace Briretro.BLL.Utilities
                 using (var client = new WebClient())
                 {
                     var jsonData = client.DownloadString((Ioc.Resolve<IAppSettingsManager>().GetAppSetting("AzureADLoginUrl") ?? "https://login.windows.net") + "/" + azureTenantname + "/.well-known/openid-configuration");
-                    var example = new
-                    {
-                        issuer = ""
-                    };
-
-                    var openIdConfiguration = JsonConvert.DeserializeAnonymousType(jsonData, example);
+                    var openIdConfiguration = JsonConvert.DeserializeAnonymousType(jsonData, new { issuer = "" });
                     tenantId = openIdConfiguration.issuer.Substring(openIdConfiguration.issuer.TrimEnd("/".ToCharArray()).LastIndexOf("/")).Trim("/".ToCharArray());
                     _tenantCache[azureTenantname] = tenantId;
 
@@ -223,8 +218,7 @@ namespace Briretro.BLL.Utilities
                 TermCollection allTerms = set.GetAllTerms();
                 clientContext.Load(allTerms);
                 clientContext.ExecuteQueryRetry();
-                var termNameReplaced = termName.Replace("&", "＆");
-                Term term = allTerms.GetByName(termNameReplaced);
+                Term term = allTerms.GetByName(termName.Replace("&", "＆"));
                 clientContext.Load(term);
                 clientContext.ExecuteQueryRetry();
 
